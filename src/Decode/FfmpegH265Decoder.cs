@@ -1,8 +1,7 @@
 using System.Buffers;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
-using FFmpeg.AutoGen.Abstractions;
-using FFmpeg.AutoGen.Bindings.DynamicallyLoaded;
+using FFmpeg.AutoGen;
 using StreamMixDisplay.Interfaces;
 using StreamMixDisplay.Services.Bpm;
 using StreamMixDisplay.Utilities;
@@ -72,7 +71,7 @@ public class FfmpegH265Decoder : IVideoDecoder
                 // If there is no Native subfolder, the libraries are looked up next to the
                 // application.
                 if (!Directory.Exists(dir)) dir = AppContext.BaseDirectory;
-                DynamicallyLoadedBindings.LibrariesPath = dir;
+                ffmpeg.RootPath = dir;
                 DynamicallyLoadedBindings.Initialize();
 
                 if (ffmpeg.avcodec_find_decoder(AVCodecID.AV_CODEC_ID_HEVC) == null)

@@ -1,7 +1,7 @@
 using System.IO;
 using System.Runtime.ExceptionServices;
 
-using FFmpeg.AutoGen.Abstractions;
+using FFmpeg.AutoGen;
 
 using StreamMixDisplay.Decode;
 using StreamMixDisplay.Utilities;
