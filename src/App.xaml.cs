@@ -384,9 +384,9 @@ public partial class App : Application
                 mw.PreviewA.DetachForDeviceLoss(lostGen);
                 mw.PreviewB.DetachForDeviceLoss(lostGen);
                 mw.ViewModel.ResetVideoStats();
-                // force: true puts placeholders in place even for the current epoch, because the
+                // hideSameEpoch: true puts placeholders in place even for the current epoch, because the
                 // frames on screen belong to the lost device.
-                mw.ShowPreviewPlaceholders(_udpReceiver?.CurrentEpoch ?? 0, force: true);
+                mw.ShowPreviewPlaceholders(_udpReceiver?.CurrentEpoch ?? 0, hideSameEpoch: true);
             });
         }
         catch (Exception ex)

@@ -133,7 +133,7 @@ public sealed partial class MainWindow : Window
           // same view-model snapshot.
           VideoPlaceholderTitle.Text = _viewModel.VideoPlaceholderTitle;
           // 入力途絶・出力回復中はタイトルも警告色に
-          VideoPlaceholderTitle.Foreground = _viewModel.IsVideoSilent || _viewModel.OutputRecovery != Network.OutputRecoveryKind.None
+          VideoPlaceholderTitle.Foreground = _viewModel.IsVideoSilent || _viewModel.OutputRecovery != OutputRecoveryState.None
             ? new SolidColorBrush(StatusWarningColor)
             : _placeholderTitleBrush;
           VideoPlaceholderDetail.Text = _viewModel.VideoPlaceholderDetail;
