@@ -45,6 +45,13 @@ public sealed partial class MainWindow : Window
     _viewModel.DiscoveredSenders.CollectionChanged += (_, _) => UpdateConnectionUI();
 
     RootGrid.KeyDown += OnKeyDown;
+
+    // The markup leaves these controls blank; show the view model's initial state until it changes.
+    foreach (var name in new[] { nameof(MainViewModel.ConnectionState), nameof(MainViewModel.VideoPlaceholderTitle),
+      nameof(MainViewModel.LiveBadgeText), nameof(MainViewModel.Resolution), nameof(MainViewModel.FpsText),
+      nameof(MainViewModel.RawResolutionA), nameof(MainViewModel.RawFpsTextA),
+      nameof(MainViewModel.RawResolutionB), nameof(MainViewModel.RawFpsTextB) })
+      OnViewModelPropertyChanged(_viewModel, new PropertyChangedEventArgs(name));
   }
 
   /// <summary>アプリアイコンを適用（出力物に Assets/StreamMixDisplay.ico がコピーされている前提）。
