@@ -15,6 +15,8 @@ public class DxgiTexturePool : IDisposable
 
     public const int DXGI_FORMAT_NV12 = 103;
     public const int DXGI_FORMAT_B8G8R8A8_UNORM = 87;
+    public const int FormatNv12 = DXGI_FORMAT_NV12, FormatB8G8R8A8Unorm = DXGI_FORMAT_B8G8R8A8_UNORM;
+    public enum DXGIFormat { DXGI_FORMAT_B8G8R8A8_UNORM = 87, DXGI_FORMAT_NV12 = 103 }
 
     private const int D3D11_USAGE_DEFAULT = 0;
     private const int D3D11_BIND_SHADER_RESOURCE = 0x008;

@@ -489,8 +489,8 @@ public class FfmpegH265Decoder : IVideoDecoder
                 frame->pts,
                 epoch,
                 _deviceGeneration,
-                returnNV12: _nv12Pool.Return,
-                returnBGRA: _bgraPool.Return);
+                returnNv12: _nv12Pool.Return,
+                returnBgra: _bgraPool.Return);
 
             // Ownership of both textures now belongs to the DecodedFrame through its return
             // callbacks. Zeroing the locals stops the catch block from returning them a second
@@ -688,7 +688,7 @@ public class FfmpegH265Decoder : IVideoDecoder
             var decoded = new DecodedFrame(
                 nint.Zero, pooledBgra,
                 width, height, timestamp, epoch, _deviceGeneration,
-                returnNV12: null, returnBGRA: _bgraPool.Return);
+                returnNv12: null, returnBgra: _bgraPool.Return);
             pooledBgra = nint.Zero;
             return decoded;
         }

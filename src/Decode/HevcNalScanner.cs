@@ -75,7 +75,7 @@ namespace StreamMixDisplay.Decode
         /// freshly allocated buffer of its length plus <paramref name="trailingPadding"/>
         /// zeroed bytes.
         /// </summary>
-        public static (byte[] Data, int Size) ConvertLengthPrefixedToAnnexB(ReadOnlySpan<byte> data, int trailingPadding)
+        public static (byte[] Data, int Size) ConvertLengthPrefixedToAnnexB(ReadOnlySpan<byte> data, int trailingPadding = 0)
         {
             // Output never exceeds the input length because each 4-byte length is replaced by a
             // 4-byte start code, so the padding stays free.

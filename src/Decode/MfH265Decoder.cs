@@ -668,12 +668,12 @@ public partial class MfH265Decoder : IVideoDecoder
             return;
 
         var newNv12 = new DxgiTexturePool(_d3d11Device, width, height,
-            (uint)DxgiTexturePool.DXGIFormat.DXGI_FORMAT_NV12, false);
+            (int)DxgiTexturePool.DXGIFormat.DXGI_FORMAT_NV12, false);
         DxgiTexturePool? newBgra;
         try
         {
             newBgra = new DxgiTexturePool(_d3d11Device, width, height,
-                (uint)DxgiTexturePool.DXGIFormat.DXGI_FORMAT_B8G8R8A8_UNORM, true);
+                (int)DxgiTexturePool.DXGIFormat.DXGI_FORMAT_B8G8R8A8_UNORM, true);
         }
         catch
         {
@@ -752,7 +752,7 @@ public partial class MfH265Decoder : IVideoDecoder
             _d3d11Device,
             width,
             height,
-            (uint)DxgiTexturePool.DXGIFormat.DXGI_FORMAT_B8G8R8A8_UNORM,
+            (int)DxgiTexturePool.DXGIFormat.DXGI_FORMAT_B8G8R8A8_UNORM,
             true);
 
         var oldBgra = _bgraPool;
@@ -1023,21 +1023,141 @@ public partial class MfH265Decoder : IVideoDecoder
         void CopyAllItems(IMFAttributes pDest);
     }
 
+    // Built-in COM interop lays out only the methods an interface declares itself, not those it
+    // inherits, so an interface derived from IMFAttributes declares the base methods again first,
+    // in vtable order.
+    [ComImport]
+    [Guid("44ae0fa8-ea31-4109-8d2e-4cae4997c555")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    private interface IMFMediaType
+    {
+        // IMFAttributes up to SetGUID, the last slot called; the rest and IMFMediaType's own
+        // methods follow and are not called.
+        void GetItem([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, IntPtr pValue);
+        void GetItemType([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, out int pType);
+        void CompareItem([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, IntPtr value, out bool pbResult);
+        void Compare(IMFAttributes pTheirs, int matchType, out bool pbResult);
+        void GetUINT32([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, out uint punValue);
+        void GetUINT64([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, out ulong punValue);
+        void GetDouble([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, out double pfValue);
+        void GetGUID([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, out Guid pguidValue);
+        void GetStringLength([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, out uint pcchLength);
+        void GetString([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey,
+            [MarshalAs(UnmanagedType.LPWStr)] out string pwszValue,
+            uint cchBufSize, IntPtr pcchLength);
+        void GetAllocatedString([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey,
+            [MarshalAs(UnmanagedType.LPWStr)] out string ppwszValue, out uint pcchLength);
+        void GetBlobSize([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, out uint pcbBlobSize);
+        void GetBlob([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, out byte[] pBuf, uint cbBufSize, IntPtr pcbBlobSize);
+        void GetAllocatedBlob([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, out IntPtr ppBuf, out uint pcbSize);
+        void GetUnknown([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey,
+            [MarshalAs(UnmanagedType.LPStruct)] Guid riid, out object ppv);
+
+        void SetItem([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, IntPtr value);
+        void DeleteItem([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, IntPtr value);
+        void DeleteAllItems();
+
+        void SetUINT32([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, uint unValue);
+        void SetUINT64([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, ulong unValue);
+        void SetDouble([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, double fValue);
+        void SetGUID([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, [MarshalAs(UnmanagedType.LPStruct)] Guid guidValue);
+    }
+
+    // The IMFAttributes methods are declared again first, in vtable order (see IMFMediaType).
     [ComImport]
     [Guid("4be8d3d0-0bff-4d9f-ad78-52d7c6f5a411")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     private interface IMFActivate : IMFAttributes
     {
+        new void GetItem([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, IntPtr pValue);
+        new void GetItemType([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, out int pType);
+        new void CompareItem([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, IntPtr value, out bool pbResult);
+        new void Compare(IMFAttributes pTheirs, int matchType, out bool pbResult);
+        new void GetUINT32([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, out uint punValue);
+        new void GetUINT64([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, out ulong punValue);
+        new void GetDouble([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, out double pfValue);
+        new void GetGUID([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, out Guid pguidValue);
+        new void GetStringLength([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, out uint pcchLength);
+        new void GetString([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey,
+            [MarshalAs(UnmanagedType.LPWStr)] out string pwszValue,
+            uint cchBufSize, IntPtr pcchLength);
+        new void GetAllocatedString([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey,
+            [MarshalAs(UnmanagedType.LPWStr)] out string ppwszValue, out uint pcchLength);
+        new void GetBlobSize([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, out uint pcbBlobSize);
+        new void GetBlob([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, out byte[] pBuf, uint cbBufSize, IntPtr pcbBlobSize);
+        new void GetAllocatedBlob([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, out IntPtr ppBuf, out uint pcbSize);
+        new void GetUnknown([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey,
+            [MarshalAs(UnmanagedType.LPStruct)] Guid riid, out object ppv);
+
+        new void SetItem([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, IntPtr value);
+        new void DeleteItem([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, IntPtr value);
+        new void DeleteAllItems();
+
+        new void SetUINT32([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, uint unValue);
+        new void SetUINT64([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, ulong unValue);
+        new void SetDouble([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, double fValue);
+        new void SetGUID([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, [MarshalAs(UnmanagedType.LPStruct)] Guid guidValue);
+        new void SetString([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, [MarshalAs(UnmanagedType.LPWStr)] string wszValue);
+        new void SetBlob([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, [In] byte[] pBuf, uint cbBufSize);
+        new void SetUnknown([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey,
+            [MarshalAs(UnmanagedType.IUnknown)] object pUnknown);
+
+        new void LockStore();
+        new void UnlockStore();
+        new void GetCount(out uint pcItems);
+        new void GetItemByIndex(uint unIndex, out Guid pguidKey, IntPtr pValue);
+        new void CopyAllItems(IMFAttributes pDest);
+
         void ActivateObject([MarshalAs(UnmanagedType.LPStruct)] Guid riid, out object ppv);
         void ShutdownObject();
         void DetachObject();
     }
 
+    // The IMFAttributes methods are declared again first, in vtable order (see IMFMediaType).
     [ComImport]
     [Guid("c40a00f2-b93a-4d80-ae8c-5a1c634f58e4")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     private interface IMFSample : IMFAttributes
     {
+        new void GetItem([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, IntPtr pValue);
+        new void GetItemType([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, out int pType);
+        new void CompareItem([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, IntPtr value, out bool pbResult);
+        new void Compare(IMFAttributes pTheirs, int matchType, out bool pbResult);
+        new void GetUINT32([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, out uint punValue);
+        new void GetUINT64([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, out ulong punValue);
+        new void GetDouble([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, out double pfValue);
+        new void GetGUID([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, out Guid pguidValue);
+        new void GetStringLength([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, out uint pcchLength);
+        new void GetString([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey,
+            [MarshalAs(UnmanagedType.LPWStr)] out string pwszValue,
+            uint cchBufSize, IntPtr pcchLength);
+        new void GetAllocatedString([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey,
+            [MarshalAs(UnmanagedType.LPWStr)] out string ppwszValue, out uint pcchLength);
+        new void GetBlobSize([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, out uint pcbBlobSize);
+        new void GetBlob([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, out byte[] pBuf, uint cbBufSize, IntPtr pcbBlobSize);
+        new void GetAllocatedBlob([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, out IntPtr ppBuf, out uint pcbSize);
+        new void GetUnknown([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey,
+            [MarshalAs(UnmanagedType.LPStruct)] Guid riid, out object ppv);
+
+        new void SetItem([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, IntPtr value);
+        new void DeleteItem([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, IntPtr value);
+        new void DeleteAllItems();
+
+        new void SetUINT32([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, uint unValue);
+        new void SetUINT64([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, ulong unValue);
+        new void SetDouble([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, double fValue);
+        new void SetGUID([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, [MarshalAs(UnmanagedType.LPStruct)] Guid guidValue);
+        new void SetString([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, [MarshalAs(UnmanagedType.LPWStr)] string wszValue);
+        new void SetBlob([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, [In] byte[] pBuf, uint cbBufSize);
+        new void SetUnknown([MarshalAs(UnmanagedType.LPStruct)] Guid guidKey,
+            [MarshalAs(UnmanagedType.IUnknown)] object pUnknown);
+
+        new void LockStore();
+        new void UnlockStore();
+        new void GetCount(out uint pcItems);
+        new void GetItemByIndex(uint unIndex, out Guid pguidKey, IntPtr pValue);
+        new void CopyAllItems(IMFAttributes pDest);
+
         void GetSampleFlags(out uint pdwSampleFlags);
         void SetSampleFlags(uint dwSampleFlags);
         void GetSampleTime(out long phnsSampleTime);

@@ -94,7 +94,7 @@ public static class LogThrottle
     /// id의 호출 횟수를 1 올린다. 처음 3회이거나 횟수가 every의 배수면 그 횟수를, 아니면 null을
     /// 돌려준다. every가 1보다 작으면 1로 본다.
     /// </summary>
-    public static long? Gate(string id, int every)
+    public static long? Gate(string id, int every = 60)
     {
         if (every < 1) every = 1;
         long n;

@@ -326,7 +326,7 @@ internal sealed class LocalVideoLibrary
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
-            if (LogThrottle.Gate("local_thumbnail_fail", logEvery: 20) is { } occurrences)
+            if (LogThrottle.Gate("local_thumbnail_fail", every: 20) is { } occurrences)
                 Log.Source.Notice($"local_thumbnail_fail {LogErrorFields.Fields(ex)} occurrences={occurrences}");
             return null;
         }
