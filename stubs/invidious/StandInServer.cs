@@ -1,6 +1,6 @@
 // Part of the Invidious stand-in (see Program.cs): the server. It answers /api/v1/stats,
 // /api/v1/search, /api/v1/videos/{id} and thumbnails over HTTPS with a self-signed certificate made
-// at start, and serves the media bytes over plain HTTP on a second port, with single byte ranges.
+// at start (one per process), and serves the media bytes over plain HTTP on a second port, with single byte ranges.
 using System.Net;
 using System.Net.Http;
 using System.Net.Security;
@@ -20,7 +20,8 @@ namespace InvidiousStandIn;
 public sealed class StandInServer : IAsyncDisposable
 {
     private readonly WebApplication _app;
-    private readonly X509Certificate2 _certificate;
+    // One certificate for every server in the process, so that a trusting handler trusts them all.
+    private static readonly Lazy<X509Certificate2> Certificate = new(CreateCertificate);
     private readonly IReadOnlyList<Video> _videos = Catalogue.Create();
     // Media URLs carry the generation they were issued in; ExpireMediaUrls moves past them.
     private int _generation;
@@ -30,12 +31,11 @@ public sealed class StandInServer : IAsyncDisposable
 
     private StandInServer(int port)
     {
-        _certificate = CreateCertificate();
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
         builder.WebHost.ConfigureKestrel(k =>
         {
-            k.Listen(IPAddress.Loopback, port, o => o.UseHttps(_certificate));
+            k.Listen(IPAddress.Loopback, port, o => o.UseHttps(Certificate.Value));
             k.Listen(IPAddress.Loopback, 0);
         });
         _app = builder.Build();
@@ -69,13 +69,14 @@ public sealed class StandInServer : IAsyncDisposable
     /// <summary>Media URLs issued so far answer 403 from now on.</summary>
     public void ExpireMediaUrls() => Interlocked.Increment(ref _generation);
 
-    /// <summary>A handler that trusts this server's self-signed certificate (and only it, beside the usual chain).</summary>
+    /// <summary>A handler that trusts the self-signed certificate of the stand-ins in this process (and only
+    /// it, beside the usual chain).</summary>
     public HttpMessageHandler CreateTrustingHandler() => new SocketsHttpHandler
     {
         SslOptions = new SslClientAuthenticationOptions
         {
             RemoteCertificateValidationCallback = (_, cert, _, errors) =>
-                errors == SslPolicyErrors.None || cert is not null && cert.GetRawCertData().AsSpan().SequenceEqual(_certificate.RawData),
+                errors == SslPolicyErrors.None || cert is not null && cert.GetRawCertData().AsSpan().SequenceEqual(Certificate.Value.RawData),
         },
     };
 
@@ -83,7 +84,6 @@ public sealed class StandInServer : IAsyncDisposable
     {
         await _app.StopAsync();
         await _app.DisposeAsync();
-        _certificate.Dispose();
     }
 
     private static X509Certificate2 CreateCertificate()
