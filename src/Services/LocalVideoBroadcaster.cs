@@ -234,7 +234,7 @@ internal sealed class LocalVideoBroadcaster : IDisposable
         var http = Server; // ここで起動済み
         // The file is registered only after every check has passed. If the send fails it is
         // unregistered at once, so a failed load leaves no reachable URL behind.
-        string token = http.Register(filePath, token: null);
+        string token = http.Register(filePath, verify: null);
         string url = $"http://{host}:{port}/{token}";
         string title = Path.GetFileNameWithoutExtension(filePath);
         if (!_udp.SendLoadVideo(epoch, wire, url, title))
