@@ -9,3 +9,14 @@ internal enum PreparedRemoteVideoKind
     Muxed,
     VideoOnly
 }
+
+internal static class PreparedRemoteVideoKindExtensions
+{
+    /// <summary>The kind as written in log lines.</summary>
+    public static string ToLog(this PreparedRemoteVideoKind kind) => kind switch
+    {
+        PreparedRemoteVideoKind.Hls => "hls",
+        PreparedRemoteVideoKind.Muxed => "muxed",
+        _ => "video_only",
+    };
+}
