@@ -36,9 +36,9 @@ internal sealed class LocalVideoLibrary
     /// <summary>
     /// Scans are coalesced per folder, so concurrent searches of one folder share a single walk.
     /// </summary>
-    private readonly JobCoalescer<List<LocalVideoEntry>> _scans = new(bounded: true, capacity: 1);
-    private readonly JobCoalescer<LocalVideoEntry> _probes = new(bounded: true, capacity: 1);
-    private readonly JobCoalescer<bool> _checks = new(bounded: true, capacity: 1);
+    private readonly JobCoalescer<List<LocalVideoEntry>> _scans = new(cancelsWhenUnwaited: true, keptLimit: 1);
+    private readonly JobCoalescer<LocalVideoEntry> _probes = new(cancelsWhenUnwaited: true, keptLimit: 1);
+    private readonly JobCoalescer<bool> _checks = new(cancelsWhenUnwaited: true, keptLimit: 1);
     private readonly FolderGates _probeGates = new(2);
     private readonly FolderGates _scanGates = new(1);
     private readonly ConcurrencyGate _scanGlobal = new(4);
@@ -141,7 +141,7 @@ internal sealed class LocalVideoLibrary
         // never merged into one job. The NUL separator cannot occur in a path, so two different
         // pairs can never form the same key.
         var entry = await _probes.ValueAsync($"{folder}\0{id}", (token, markStarted) =>
-            StartedIo(gate, _probeGlobal, markStarted, () => LookupNowAsync(id, token).GetAwaiter().GetResult(), token)).ConfigureAwait(false);
+            StartedIo(gate, _probeGlobal, markStarted, () => LookupNowAsync(id, token).GetAwaiter().GetResult(), token), ct).ConfigureAwait(false);
         // The folder setting can change while this caller waits on a shared lookup. An entry that
         // is not inside the folder configured now answers null rather than a file from the old
         // folder.
@@ -153,7 +153,7 @@ internal sealed class LocalVideoLibrary
     {
         var gate = _probeGates.Gate(LocalVideoHttpServer.VolumeKey(filePath));
         return _checks.ValueAsync(id, (token, markStarted) =>
-            StartedIo(gate, _probeGlobal, markStarted, () => guardian.StillServes(filePath), token));
+            StartedIo(gate, _probeGlobal, markStarted, () => guardian.StillServes(filePath), token), ct);
     }
 
     // Takes the volume gate and then the global one, marks the job started, and runs the blocking work on the

@@ -17,7 +17,7 @@ internal sealed class MP4SidxException : Exception { public MP4SidxErrorKind Kin
 /// 'sidx'; references begin at the end of the sidx atom plus first_offset.
 /// The init segment ends after the last 'ftyp' or 'moov' atom before the sidx.
 /// Durations are derived from the sidx timescale.
-/// Exhausted input → NoSegmentDurations, or InitSegmentNotFound when no init
+/// Exhausted input → SidxNotFound, or InitSegmentNotFound when no init
 /// atom was seen.
 /// </summary>
 internal static class MP4SidxIndex
@@ -46,7 +46,7 @@ internal static class MP4SidxIndex
             offset += size;
         }
         throw new MP4SidxException(initEnd > 0
-            ? MP4SidxErrorKind.NoSegmentDurations : MP4SidxErrorKind.InitSegmentNotFound);
+            ? MP4SidxErrorKind.SidxNotFound : MP4SidxErrorKind.InitSegmentNotFound);
     }
 
     private static IReadOnlyList<MP4Segment> DecodeSidx(ReadOnlySpan<byte> b, long atomOffset, uint atomSize)
