@@ -220,8 +220,8 @@ public sealed class StandInServer : IAsyncDisposable
         ctx.Response.ContentType = track.Type.Split(';')[0];
         ctx.Response.Headers.AcceptRanges = "bytes";
         ctx.Response.ContentLength = end - start + 1;
-        Interlocked.Increment(ref _mediaRequests);
         if (HttpMethods.IsHead(ctx.Request.Method)) return;
+        Interlocked.Increment(ref _mediaRequests);
         await ctx.Response.Body.WriteAsync(track.Bytes.AsMemory((int)start, (int)(end - start + 1)), ctx.RequestAborted);
     }
 
