@@ -1,0 +1,71 @@
+using StreamMixDisplay.Network;
+using StreamMixDisplay.Tests.Helpers;
+using Xunit;
+
+namespace StreamMixDisplay.Tests.Session;
+
+public class LinkTests
+{
+    private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(15);
+
+    [Fact]
+    public async Task SilentPeerIsLostThenReconnected()
+    {
+        using var ipad = new FakeIpad();
+        using var receiver = new UdpReceiver();
+        var events = new List<string>();
+        var reacked = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var reconnecting = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        void Note(string e) { lock (events) events.Add(e); }
+        receiver.OnLinkDegradedChanged += (_, degraded) => Note("degraded=" + degraded);
+        receiver.OnConnectionLost += _ => Note("lost");
+        receiver.OnAttemptEnded += (_, state, _, _, retry) => Note($"ended={state} retry={retry}");
+        receiver.OnReconnectScheduled += (n, _, cause) => Note($"scheduled={n} {cause}");
+        receiver.OnReconnectAttempt += n => { Note("attempt=" + n); reconnecting.TrySetResult(); };
+        receiver.OnHandshakeAckReceived += (_, _) => { Note("acked"); if (reconnecting.Task.IsCompleted) reacked.TrySetResult(); };
+        ulong first = receiver.BeginAttempt("127.0.0.1", ipad.Port, AttemptOrigin.User);
+        await ipad.AckAsync();
+
+        Assert.NotNull((await ipad.ReceiveAsync("ping"))["seq"]);
+        // The peer stays silent from here on; it answers only the reconnect's handshake.
+        await reconnecting.Task.WaitAsync(Timeout);
+        await ipad.AckAsync();
+        await reacked.Task.WaitAsync(Timeout);
+
+        string[] expected = ["acked", "degraded=True", "degraded=False", "lost", "ended=Lost retry=True",
+            "scheduled=1 Lost", "attempt=1", "acked"];
+        lock (events) Assert.Equal(expected, events);
+        Assert.NotEqual(first, receiver.AckedEpoch);
+        Assert.False(receiver.IsAutoReconnecting);
+    }
+
+}
+
+// A class of its own, so it runs beside the link test rather than after it.
+public class VideoSilenceTests
+{
+    private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(15);
+
+    [Fact]
+    public async Task StreamStopClearsSilence()
+    {
+        using var ipad = new FakeIpad();
+        using var receiver = new UdpReceiver();
+        var silenceChanged = new SemaphoreSlim(0);
+        receiver.OnVideoSilenceChanged += _ => silenceChanged.Release();
+        receiver.BeginAttempt("127.0.0.1", ipad.Port, AttemptOrigin.User);
+        await ipad.AckAsync();
+        ipad.SendUnit(1, 0, FakeIpad.AccessUnit());
+
+        // The link is kept alive while stream 0 sends nothing more, until it is reported silent.
+        using var cts = new CancellationTokenSource(Timeout);
+        while (!receiver.IsVideoSilent)
+        {
+            ipad.Send(new { type = "pong", seq = 0 });
+            await silenceChanged.WaitAsync(500, cts.Token);
+        }
+        ipad.Send(new { type = "stream_stop", streams = new[] { 0 }, reason = "user" });
+        while (receiver.IsVideoSilent) await silenceChanged.WaitAsync(500, cts.Token);
+        Assert.False(receiver.IsVideoSilent);
+    }
+}
