@@ -56,6 +56,31 @@ public class HandshakeTests
         ipad.Send(new { type = "ping", seq = 1 });
         await ipad.ReceiveAsync("pong");
         Assert.False(reader.TryRead(out _));
+
+        // A peer blocked by version is refused a mode change.
+        ipad.Send(new { type = "mode_change_request", mode = "raw" });
+        var response = await ipad.ReceiveAsync("mode_change_response");
+        Assert.Equal((false, "mix"), ((bool)response["accepted"]!, (string?)response["mode"]));
+    }
+
+    [Fact]
+    public async Task AckOrRejectWithUnsentSeqIsIgnored()
+    {
+        using var ipad = new FakeIpad();
+        using var receiver = new UdpReceiver();
+        ulong epoch = receiver.BeginAttempt("127.0.0.1", ipad.Port, AttemptOrigin.User);
+        int seq = (int)(await ipad.ReceiveAsync("handshake_request"))["seq"]!;
+        ipad.Send(new { type = "handshake_reject", seq = seq + 7, reason = "busy" });
+        ipad.Send(new { type = "handshake_ack", seq = seq + 7, mode = "mix", protocolVersion = 3 });
+        // A ping before any verdict makes the receiver resend its handshake, after the two above.
+        ipad.Send(new { type = "ping", seq = 1 });
+        int resent = (int)(await ipad.ReceiveAsync("handshake_request"))["seq"]!;
+        Assert.True(receiver.IsAttemptLive(epoch));
+        Assert.Null(receiver.AckedEpoch);
+        ipad.Send(new { type = "handshake_ack", seq = resent, mode = "mix", protocolVersion = 3 });
+        ipad.Send(new { type = "ping", seq = 2 });
+        await ipad.ReceiveAsync("pong");
+        Assert.Equal(epoch, receiver.AckedEpoch);
     }
 
     [Fact]

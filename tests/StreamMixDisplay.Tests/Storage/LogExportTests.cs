@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using StreamMixDisplay.Tests.Helpers;
 using StreamMixDisplay.Utilities;
 using Xunit;
 
@@ -34,5 +35,29 @@ public class LogExportTests
             Assert.Equal(new FileInfo(path).Length, result.ByteCount);
         }
         finally { File.Delete(path); }
+    }
+
+    [Fact]
+    public void LaunchWithoutManifestIsMarkedTruncated()
+    {
+        FileLog.Shared.Start();
+        string orphan = Path.Combine(TestDataHome.Root, "StreamMixDisplay", "LogRing", "ORPHAN-" + Guid.NewGuid().ToString("N")[..8]);
+        Directory.CreateDirectory(orphan);
+        File.WriteAllText(Path.Combine(orphan, "seg-000001.ndjson"), "{\"msg\":\"orphan\"}\n");
+        string path = Path.Combine(Path.GetTempPath(), $"smd-export-{Path.GetFileName(orphan)}.jsonl");
+        try
+        {
+            LogExporter.Export(path, launchLimit: null, scopeLabel: "all");
+
+            var lines = File.ReadAllLines(path).Select(l => JsonNode.Parse(l)!.AsObject()).ToList();
+            var launch = lines.Single(l => (string?)l["launch_id"] == Path.GetFileName(orphan));
+            Assert.Equal((true, null), ((bool)launch["truncated"]!, (int?)launch["entry_count"]));
+            Assert.DoesNotContain(lines, l => (string?)l["msg"] == "orphan");
+        }
+        finally
+        {
+            File.Delete(path);
+            Directory.Delete(orphan, recursive: true);
+        }
     }
 }

@@ -44,4 +44,19 @@ public class SettingsTests
         Assert.Equal((8000, "", true), (settings.OscPort, settings.ManualIp, settings.AutoDiscover));
         Assert.Equal("{\"oscPort\": 9400, \"manualIp\": ", File.ReadAllText(SettingsFile));
     }
+
+    [Fact]
+    public void LoadNormalizesValuesOutsideTheirRange()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile)!);
+        File.WriteAllText(SettingsFile, """
+            {"oscPort": 0, "oscHost": " ", "spoutSenderName": "", "relayCacheLimitGB": 500,
+             "ipadSearchSource": "LocalFiles", "sendToIPadTab": "other", "manualIp": ""}
+            """);
+
+        var settings = new SettingsViewModel { ManualIp = "127.0.0.1" };
+        settings.LoadFromStorage();
+        Assert.Equal((8000, "127.0.0.1", "StreamMix Display", 100), (settings.OscPort, settings.OscHost, settings.SpoutSenderName, settings.RelayCacheLimitGB));
+        Assert.Equal(("youtube", "youtube", ""), (settings.IpadSearchSource, settings.SendToIPadTab, settings.ManualIp));
+    }
 }
