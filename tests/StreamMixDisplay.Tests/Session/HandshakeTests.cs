@@ -79,7 +79,7 @@ public class HandshakeTests
         Assert.Null(receiver.AckedEpoch);
         ipad.Send(new { type = "handshake_ack", seq = resent, mode = "mix", protocolVersion = 3 });
         ipad.Send(new { type = "ping", seq = 2 });
-        await ipad.ReceiveAsync("pong");
+        while ((int)(await ipad.ReceiveAsync("pong"))["seq"]! != 2) { } // the first ping's pong is still queued
         Assert.Equal(epoch, receiver.AckedEpoch);
     }
 

@@ -32,9 +32,12 @@ public class LinkTests
         await ipad.AckAsync();
         await reacked.Task.WaitAsync(Timeout);
 
-        string[] expected = ["acked", "degraded=True", "degraded=False", "lost", "ended=Lost retry=True",
-            "scheduled=1 Lost", "attempt=1", "acked"];
-        lock (events) Assert.Equal(expected, events);
+        string[] seen;
+        lock (events) seen = [.. events];
+        Assert.Equal(["acked", "degraded=True", "degraded=False", "lost", "ended=Lost retry=True"], seen[..5]);
+        // The first retry fires at once, so its timer may raise the attempt before the schedule is told.
+        Assert.Equal(["attempt=1", "scheduled=1 Lost"], seen[5..7].Order());
+        Assert.Equal(["acked"], seen[7..]);
         Assert.NotEqual(first, receiver.AckedEpoch);
         Assert.False(receiver.IsAutoReconnecting);
     }
@@ -53,19 +56,24 @@ public class VideoSilenceTests
         using var receiver = new UdpReceiver();
         var silenceChanged = new SemaphoreSlim(0);
         receiver.OnVideoSilenceChanged += _ => silenceChanged.Release();
-        receiver.BeginAttempt("127.0.0.1", ipad.Port, AttemptOrigin.User);
+        ulong epoch = receiver.BeginAttempt("127.0.0.1", ipad.Port, AttemptOrigin.User);
         await ipad.AckAsync();
         ipad.SendUnit(1, 0, FakeIpad.AccessUnit());
 
         // The link is kept alive while stream 0 sends nothing more, until it is reported silent.
         using var cts = new CancellationTokenSource(Timeout);
-        while (!receiver.IsVideoSilent)
+        async Task KeepAliveWhile(Func<bool> condition)
         {
-            ipad.Send(new { type = "pong", seq = 0 });
-            await silenceChanged.WaitAsync(500, cts.Token);
+            while (condition())
+            {
+                ipad.Send(new { type = "pong", seq = 0 });
+                await silenceChanged.WaitAsync(500, cts.Token);
+            }
         }
+        await KeepAliveWhile(() => !receiver.IsVideoSilent);
         ipad.Send(new { type = "stream_stop", streams = new[] { 0 }, reason = "user" });
-        while (receiver.IsVideoSilent) await silenceChanged.WaitAsync(500, cts.Token);
+        await KeepAliveWhile(() => receiver.IsVideoSilent);
+        Assert.Equal(epoch, receiver.AckedEpoch);
         Assert.False(receiver.IsVideoSilent);
     }
 }
