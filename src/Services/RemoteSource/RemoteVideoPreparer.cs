@@ -71,7 +71,8 @@ internal sealed class RemoteVideoPreparer
             }
             var single = resolved.Progressive ?? video
                 ?? throw new VideoSourceException(VideoSourceErrorKind.NoPlayableStream);
-            var token = Register(videoId, op, hosts, single);
+            var length = single.Identity.ContentLength;
+            var token = Register(videoId, op, hosts, single, () => length);
             tokens.Add(token);
             if (resolved.Progressive is null)
             {
@@ -80,7 +81,7 @@ internal sealed class RemoteVideoPreparer
             }
             // The muxed file is analysed whole, so its length is learnt through the relay when
             // the resolution did not give it.
-            var length = single.Identity.ContentLength ?? await LengthAsync(port, token, ct).ConfigureAwait(false);
+            length ??= await LengthAsync(port, token, ct).ConfigureAwait(false);
             return new PreparedRemoteVideo(tokens, token, title, PreparedRemoteVideoKind.Muxed,
                 token, AnalysisIsAudioOnly: false, length);
         }
@@ -145,9 +146,11 @@ internal sealed class RemoteVideoPreparer
 
     /// <summary>
     /// A track enters the relay with a refresh that resolves the video again and takes the same
-    /// itag's new URL, so an expired link is renewed once.
+    /// itag's new URL, so an expired link is renewed once. A progressive track comes without its
+    /// length, which the relay needs to accept the new URL as the same file: the length learnt
+    /// through the relay stands in for it, and the relay still checks each fetched range's total.
     /// </summary>
-    private string Register(string videoId, string op, string[] hosts, ResolvedTrack track)
+    private string Register(string videoId, string op, string[] hosts, ResolvedTrack track, Func<long?>? learntLength = null)
     {
         var source = _source!;
         var itag = track.Identity.Itag;
@@ -167,7 +170,10 @@ internal sealed class RemoteVideoPreparer
                 var newHosts = again.Adaptive.Append(again.Progressive).OfType<ResolvedTrack>()
                     .Select(t => ((ResolvedMedia.Remote)t.Media).Url.IdnHost)
                     .Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
-                return new RemoteMediaRefresh(((ResolvedMedia.Remote)same.Media).Url, same.Identity, newHosts);
+                var identity = same.Identity.ContentLength is null && learntLength?.Invoke() is { } known
+                    ? same.Identity with { ContentLength = known }
+                    : same.Identity;
+                return new RemoteMediaRefresh(((ResolvedMedia.Remote)same.Media).Url, identity, newHosts);
             }));
     }
 
