@@ -328,18 +328,23 @@ internal sealed class RelayDiskCache
                 .Select(kv => kv.Key)
                 .FirstOrDefault();
             if (victim is null) return false;
-            DeleteLocked(_files[victim]);
+            DeleteLocked(victim, _files[victim]);
             _files.Remove(victim);
             Log.LocalVideo.Notice($"relay_cache_evict video={victim.VideoId} itag={victim.Itag}");
         }
         return true;
     }
 
-    /// <summary>Removes the key's old version from disk and starts the given one empty.</summary>
+    /// <summary>
+    /// Removes the key's old version from disk and starts the given one empty. While old chunks
+    /// can't be removed (a file still open on Windows), the key stays without a version, so no
+    /// old chunk is ever taken for the new one.
+    /// </summary>
     private void ReplaceLocked(FileState state, Descriptor descriptor)
     {
-        DeleteLocked(state);
+        DeleteLocked(descriptor.Key, state);
         var folder = FolderPath(descriptor.Key);
+        if (Directory.Exists(folder)) return;
         var meta = string.Join('\n',
             "chunk=" + ChunkSize.ToString(CultureInfo.InvariantCulture),
             "length=" + descriptor.Length.ToString(CultureInfo.InvariantCulture),
@@ -353,14 +358,13 @@ internal sealed class RelayDiskCache
         state.LastUsed = DateTime.UtcNow;
     }
 
-    private void DeleteLocked(FileState state)
+    private void DeleteLocked(Key key, FileState state)
     {
-        if (state.Current is { } old)
-            TryIo("delete", () =>
-            {
-                var folder = FolderPath(old.Key);
-                if (Directory.Exists(folder)) Directory.Delete(folder, recursive: true);
-            });
+        var folder = FolderPath(key);
+        TryIo("delete", () =>
+        {
+            if (Directory.Exists(folder)) Directory.Delete(folder, recursive: true);
+        });
         _totalBytes -= state.Bytes;
         state.Bytes = 0;
         state.Chunks.Clear();
