@@ -34,10 +34,12 @@ public class SharedWorkTests
     [Fact]
     public async Task WorkIsCancelledOnlyWhenEveryParticipantLeft()
     {
+        var started = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         var workCancelled = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         var work = new SharedWork<byte[]>(async wct =>
         {
             using var _ = wct.Register(() => workCancelled.TrySetResult());
+            started.SetResult();
             await Task.Delay(Timeout.Infinite, wct);
             return [];
         });
@@ -46,6 +48,7 @@ public class SharedWorkTests
         using var joiner = new CancellationTokenSource();
         var creatorValue = work.ValueAsync(creator.Token);
         var joinerValue = work.ValueAsync(joiner.Token);
+        await started.Task.WaitAsync(Wait);
 
         creator.Cancel();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => creatorValue.WaitAsync(Wait));
