@@ -32,10 +32,13 @@ internal sealed class RelayDiskCache
     private bool _scanned;
     private long _totalBytes;
 
-    public RelayDiskCache(string directory, long chunkSize = AppConfig.Relay.ChunkSize)
+    private readonly Func<bool> _enabled;
+
+    public RelayDiskCache(string directory, long chunkSize = AppConfig.Relay.ChunkSize, Func<bool>? enabled = null)
     {
         _root = directory;
         ChunkSize = chunkSize;
+        _enabled = enabled ?? (() => RelayCacheSettings.Enabled);
     }
 
     public static RelayDiskCache Shared => SharedInstance.Value;
@@ -109,7 +112,7 @@ internal sealed class RelayDiskCache
             state.Open[descriptor] = state.Open.GetValueOrDefault(descriptor) + 1;
             if (state.Current != descriptor &&
                 (state.Current is null || !state.Open.ContainsKey(state.Current)) &&
-                RelayCacheSettings.Enabled)
+                _enabled())
                 ReplaceLocked(state, descriptor);
             if (state.Current == descriptor)
             {
@@ -138,7 +141,7 @@ internal sealed class RelayDiskCache
                 else state.Open.Remove(descriptor);
             }
             if (state.Current is { } current && !state.Open.ContainsKey(current) && state.Open.Count > 0 &&
-                RelayCacheSettings.Enabled)
+                _enabled())
                 ReplaceLocked(state, state.Open.Keys.First());
         }
     }
@@ -159,7 +162,7 @@ internal sealed class RelayDiskCache
         long expected;
         lock (_gate)
         {
-            if (!RelayCacheSettings.Enabled || !_files.TryGetValue(descriptor.Key, out var state) ||
+            if (!_enabled() || !_files.TryGetValue(descriptor.Key, out var state) ||
                 state.Current != descriptor || !state.Chunks.Contains(index))
                 return null;
             path = ChunkPath(descriptor.Key, index);
@@ -195,7 +198,7 @@ internal sealed class RelayDiskCache
     {
         lock (_gate)
         {
-            if (!RelayCacheSettings.Enabled || !_files.TryGetValue(descriptor.Key, out var state) ||
+            if (!_enabled() || !_files.TryGetValue(descriptor.Key, out var state) ||
                 state.Current != descriptor || index < 0 || index >= ChunkCount(descriptor) ||
                 data.Length != ExpectedLength(descriptor, index))
                 return false;
@@ -230,7 +233,7 @@ internal sealed class RelayDiskCache
     {
         lock (_gate)
         {
-            if (!RelayCacheSettings.Enabled || !_files.TryGetValue(descriptor.Key, out var state) ||
+            if (!_enabled() || !_files.TryGetValue(descriptor.Key, out var state) ||
                 state.Current is null)
                 return new(PrefetchKind.Cleared);
             if (state.Current != descriptor) return new(PrefetchKind.Mismatch);
@@ -260,7 +263,7 @@ internal sealed class RelayDiskCache
     {
         lock (_gate)
         {
-            if (!RelayCacheSettings.Enabled)
+            if (!_enabled())
             {
                 ClearLocked();
                 return;
@@ -281,7 +284,7 @@ internal sealed class RelayDiskCache
         cache ??= Shared;
         lock (cache._gate)
         {
-            if (!RelayCacheSettings.Enabled)
+            if (!cache._enabled())
             {
                 cache.ClearLocked();
                 return;

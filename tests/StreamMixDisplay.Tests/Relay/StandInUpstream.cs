@@ -35,7 +35,7 @@ public sealed class StandInUpstream : IAsyncLifetime
     /// <summary>A started server whose relay uses the given chunk size and cache (none when null).</summary>
     internal static LocalVideoHttpServer Serve(long chunkSize = 64 * 1024, RelayDiskCache? cache = null)
     {
-        var server = new LocalVideoHttpServer(new RemoteMediaRelay(chunkSize, cache: cache, useCache: cache is not null));
+        var server = new LocalVideoHttpServer(new RemoteMediaRelay(chunkSize, cache: cache, useCache: cache is not null, cacheEnabled: () => true));
         server.EnsureReady();
         return server;
     }
