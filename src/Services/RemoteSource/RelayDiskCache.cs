@@ -32,10 +32,13 @@ internal sealed class RelayDiskCache
     private bool _scanned;
     private long _totalBytes;
 
-    public RelayDiskCache(string directory, long chunkSize = AppConfig.Relay.ChunkSize)
+    private readonly Func<bool> _enabled;
+
+    public RelayDiskCache(string directory, long chunkSize = AppConfig.Relay.ChunkSize, Func<bool>? enabled = null)
     {
         _root = directory;
         ChunkSize = chunkSize;
+        _enabled = enabled ?? (() => RelayCacheSettings.Enabled);
     }
 
     public static RelayDiskCache Shared => SharedInstance.Value;
@@ -109,7 +112,7 @@ internal sealed class RelayDiskCache
             state.Open[descriptor] = state.Open.GetValueOrDefault(descriptor) + 1;
             if (state.Current != descriptor &&
                 (state.Current is null || !state.Open.ContainsKey(state.Current)) &&
-                RelayCacheSettings.Enabled)
+                _enabled())
                 ReplaceLocked(state, descriptor);
             if (state.Current == descriptor)
             {
@@ -138,7 +141,7 @@ internal sealed class RelayDiskCache
                 else state.Open.Remove(descriptor);
             }
             if (state.Current is { } current && !state.Open.ContainsKey(current) && state.Open.Count > 0 &&
-                RelayCacheSettings.Enabled)
+                _enabled())
                 ReplaceLocked(state, state.Open.Keys.First());
         }
     }
@@ -159,7 +162,7 @@ internal sealed class RelayDiskCache
         long expected;
         lock (_gate)
         {
-            if (!RelayCacheSettings.Enabled || !_files.TryGetValue(descriptor.Key, out var state) ||
+            if (!_enabled() || !_files.TryGetValue(descriptor.Key, out var state) ||
                 state.Current != descriptor || !state.Chunks.Contains(index))
                 return null;
             path = ChunkPath(descriptor.Key, index);
@@ -195,7 +198,7 @@ internal sealed class RelayDiskCache
     {
         lock (_gate)
         {
-            if (!RelayCacheSettings.Enabled || !_files.TryGetValue(descriptor.Key, out var state) ||
+            if (!_enabled() || !_files.TryGetValue(descriptor.Key, out var state) ||
                 state.Current != descriptor || index < 0 || index >= ChunkCount(descriptor) ||
                 data.Length != ExpectedLength(descriptor, index))
                 return false;
@@ -230,7 +233,7 @@ internal sealed class RelayDiskCache
     {
         lock (_gate)
         {
-            if (!RelayCacheSettings.Enabled || !_files.TryGetValue(descriptor.Key, out var state) ||
+            if (!_enabled() || !_files.TryGetValue(descriptor.Key, out var state) ||
                 state.Current is null)
                 return new(PrefetchKind.Cleared);
             if (state.Current != descriptor) return new(PrefetchKind.Mismatch);
@@ -260,7 +263,7 @@ internal sealed class RelayDiskCache
     {
         lock (_gate)
         {
-            if (!RelayCacheSettings.Enabled)
+            if (!_enabled())
             {
                 ClearLocked();
                 return;
@@ -281,7 +284,7 @@ internal sealed class RelayDiskCache
         cache ??= Shared;
         lock (cache._gate)
         {
-            if (!RelayCacheSettings.Enabled)
+            if (!cache._enabled())
             {
                 cache.ClearLocked();
                 return;
@@ -328,18 +331,23 @@ internal sealed class RelayDiskCache
                 .Select(kv => kv.Key)
                 .FirstOrDefault();
             if (victim is null) return false;
-            DeleteLocked(_files[victim]);
+            DeleteLocked(victim, _files[victim]);
             _files.Remove(victim);
             Log.LocalVideo.Notice($"relay_cache_evict video={victim.VideoId} itag={victim.Itag}");
         }
         return true;
     }
 
-    /// <summary>Removes the key's old version from disk and starts the given one empty.</summary>
+    /// <summary>
+    /// Removes the key's old version from disk and starts the given one empty. While old chunks
+    /// can't be removed (a file still open on Windows), the key stays without a version, so no
+    /// old chunk is ever taken for the new one.
+    /// </summary>
     private void ReplaceLocked(FileState state, Descriptor descriptor)
     {
-        DeleteLocked(state);
+        DeleteLocked(descriptor.Key, state);
         var folder = FolderPath(descriptor.Key);
+        if (Directory.Exists(folder)) return;
         var meta = string.Join('\n',
             "chunk=" + ChunkSize.ToString(CultureInfo.InvariantCulture),
             "length=" + descriptor.Length.ToString(CultureInfo.InvariantCulture),
@@ -353,14 +361,13 @@ internal sealed class RelayDiskCache
         state.LastUsed = DateTime.UtcNow;
     }
 
-    private void DeleteLocked(FileState state)
+    private void DeleteLocked(Key key, FileState state)
     {
-        if (state.Current is { } old)
-            TryIo("delete", () =>
-            {
-                var folder = FolderPath(old.Key);
-                if (Directory.Exists(folder)) Directory.Delete(folder, recursive: true);
-            });
+        var folder = FolderPath(key);
+        TryIo("delete", () =>
+        {
+            if (Directory.Exists(folder)) Directory.Delete(folder, recursive: true);
+        });
         _totalBytes -= state.Bytes;
         state.Bytes = 0;
         state.Chunks.Clear();
