@@ -1260,7 +1260,7 @@ public class UdpReceiver : IFrameSource, IDisposable
                 escapedTitle is null
                     ? JsonSerializer.Serialize(new { type = "load_video", target, url }, ControlJsonOptions)
                     : JsonSerializer.Serialize(
-                        new { type = "load_video", target, url, escapedTitle },
+                        new { type = "load_video", target, url, title = escapedTitle },
                         ControlJsonOptions));
         }
         catch (Exception ex) when (ex is JsonException or EncoderFallbackException)

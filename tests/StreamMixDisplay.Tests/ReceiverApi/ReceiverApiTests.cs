@@ -17,6 +17,7 @@ public class ReceiverApiTests
         await rig.Broadcaster.LoadFileAsync(path, LoadTarget.A);
         var load = await rig.Ipad.ReceiveAsync("load_video");
         Assert.Equal("A", (string?)load["target"]);
+        Assert.Equal("clip", (string?)load["title"]);
         string url = (string)load["url"]!;
         Assert.Equal(File.ReadAllBytes(path), await rig.Http.GetByteArrayAsync(url));
         Assert.Equal(PlaybackState.Awaiting, rig.Broadcaster.Snapshot(LoadTarget.A).Playback);
