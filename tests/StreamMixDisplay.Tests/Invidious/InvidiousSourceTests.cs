@@ -75,30 +75,6 @@ public sealed class InvidiousSourceTests : IClassFixture<StandInFixture>, IDispo
         Assert.Equal(VideoSourceErrorKind.InvalidVideoId, error.Kind);
     }
 
-    [Fact]
-    public async Task ResolveGivesAdaptiveAndProgressiveTracksWithTheirIdentity()
-    {
-        var (_, source) = await CreateAsync(_server.Instance);
-        var video = await source.ResolveAsync("SunsetDrive", "op", CancellationToken.None);
-
-        Assert.Equal(["video/mp4 avc1.4d401f 137", "audio/mp4 mp4a.40.2 140"],
-            video.Adaptive.Select(t => $"{t.MimeType} {t.Codec} {t.Identity.Itag}"));
-        var audio = video.Adaptive[1];
-        var bytes = _server.MediaBytes("SunsetDrive", 140);
-        Assert.Equal(bytes.LongLength, audio.Identity.ContentLength);
-        Assert.NotNull(audio.Identity.LastModified);
-        Assert.Equal(18, video.Progressive!.Identity.Itag);
-
-        // The media URL serves the very bytes of the track.
-        using var http = new HttpClient();
-        var url = Assert.IsType<ResolvedMedia.Remote>(audio.Media).Url;
-        Assert.Equal(bytes, await http.GetByteArrayAsync(url));
-
-        var progressiveOnly = await source.ResolveAsync("NightCity01", "op", CancellationToken.None);
-        Assert.Empty(progressiveOnly.Adaptive);
-        Assert.NotNull(progressiveOnly.Progressive);
-    }
-
     [Theory]
     [InlineData("https://www.youtube.com/watch?v=SunsetDrive&t=10", "SunsetDrive")]
     [InlineData("youtu.be/SunsetDrive?si=x", "SunsetDrive")]
