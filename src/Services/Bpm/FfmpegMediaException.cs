@@ -3,13 +3,8 @@ namespace StreamMixDisplay.Services.Bpm;
 /// <summary>A libavformat/libavcodec/libswresample call failed with a negative AVERROR code at the named stage.</summary>
 internal sealed class FfmpegMediaException : Exception
 {
-    public string Stage { get; }
-    public int AvError { get; }
-
     public FfmpegMediaException(string stage, int avError)
         : base($"{stage} failed: averror={avError}")
     {
-        Stage = stage;
-        AvError = avError;
     }
 }
