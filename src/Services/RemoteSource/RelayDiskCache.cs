@@ -33,12 +33,15 @@ internal sealed class RelayDiskCache
     private long _totalBytes;
 
     private readonly Func<bool> _enabled;
+    private readonly long _minFreeBytes;
 
-    public RelayDiskCache(string directory, long chunkSize = AppConfig.Relay.ChunkSize, Func<bool>? enabled = null)
+    public RelayDiskCache(string directory, long chunkSize = AppConfig.Relay.ChunkSize, Func<bool>? enabled = null,
+        long minFreeBytes = AppConfig.Relay.CacheMinFreeBytes)
     {
         _root = directory;
         ChunkSize = chunkSize;
         _enabled = enabled ?? (() => RelayCacheSettings.Enabled);
+        _minFreeBytes = minFreeBytes;
     }
 
     public static RelayDiskCache Shared => SharedInstance.Value;
@@ -203,7 +206,7 @@ internal sealed class RelayDiskCache
                 data.Length != ExpectedLength(descriptor, index))
                 return false;
             if (state.Chunks.Contains(index)) return true;
-            if (FreeBytes() - data.Length < AppConfig.Relay.CacheMinFreeBytes ||
+            if (FreeBytes() - data.Length < _minFreeBytes ||
                 !MakeRoomLocked(data.Length, descriptor.Key))
                 return false;
             var path = ChunkPath(descriptor.Key, index);
@@ -247,7 +250,7 @@ internal sealed class RelayDiskCache
             }
             if (missing is not { } next) return new(PrefetchKind.Complete);
             var size = ExpectedLength(descriptor, next);
-            if (FreeBytes() - size < AppConfig.Relay.CacheMinFreeBytes) return new(PrefetchKind.DiskLow);
+            if (FreeBytes() - size < _minFreeBytes) return new(PrefetchKind.DiskLow);
             var evictable = _files.Where(kv => !kv.Key.Equals(descriptor.Key) && kv.Value.Open.Count == 0)
                 .Sum(kv => kv.Value.Bytes);
             if (_totalBytes - evictable + size > RelayCacheSettings.LimitBytes) return new(PrefetchKind.OverLimit);

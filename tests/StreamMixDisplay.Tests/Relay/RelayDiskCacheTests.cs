@@ -15,7 +15,8 @@ public sealed class RelayDiskCacheTests : IDisposable
         if (Directory.Exists(_folder)) Directory.Delete(_folder, recursive: true);
     }
 
-    private RelayDiskCache NewCache() => new(_folder, Chunk, () => _enabled);
+    // No free-disk floor, so the tests don't depend on this machine's free space.
+    private RelayDiskCache NewCache() => new(_folder, Chunk, () => _enabled, minFreeBytes: 0);
 
     private static RelayDiskCache.Descriptor Version(string lastModified) =>
         new(RelayDiskCache.Key.TryCreate("abcDEF_-123", 140)!, 2500, lastModified);

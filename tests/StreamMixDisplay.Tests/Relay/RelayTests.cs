@@ -51,7 +51,8 @@ public class RelayTests(StandInUpstream up)
         var track = await up.TrackAsync(Video, VideoItag);
         const long chunk = 256 * 1024;
         var folder = up.NewFolder();
-        var cache = new RelayDiskCache(folder, chunk, () => true);
+        // No free-disk floor, so the test doesn't depend on this machine's free space.
+        var cache = new RelayDiskCache(folder, chunk, () => true, minFreeBytes: 0);
         var first = StandInUpstream.Serve(chunk, cache);
         var firstPort = first.Port!.Value;
         using (var read = await up.GetAsync(firstPort, first.RegisterRemote(Media(track))))
@@ -68,7 +69,7 @@ public class RelayTests(StandInUpstream up)
         first.Dispose();
 
         var requests = up.Upstream.MediaRequestCount;
-        using var second = StandInUpstream.Serve(chunk, new RelayDiskCache(folder, chunk, () => true));
+        using var second = StandInUpstream.Serve(chunk, new RelayDiskCache(folder, chunk, () => true, minFreeBytes: 0));
         var secondPort = second.Port!.Value;
         var token = second.RegisterRemote(Media(track));
         using (var read = await up.GetAsync(secondPort, token, "bytes=200000-"))
