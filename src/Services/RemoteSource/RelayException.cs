@@ -1,18 +1,15 @@
 namespace StreamMixDisplay.Services.RemoteSource;
 
-/// <summary>A relay failure; Status is the upstream HTTP status for UpstreamStatus, else 0.</summary>
+/// <summary>A relay failure; the message names the upstream HTTP status for UpstreamStatus.</summary>
 internal sealed class RelayException : Exception
 {
     public RelayException(RelayErrorKind kind, int status = 0, Exception? inner = null)
         : base(status == 0 ? $"relay {kind}" : $"relay {kind} status={status}", inner)
     {
         Kind = kind;
-        Status = status;
     }
 
     public RelayErrorKind Kind { get; }
-
-    public int Status { get; }
 }
 
 /// <summary>
@@ -21,14 +18,8 @@ internal sealed class RelayException : Exception
 /// </summary>
 internal sealed class DestinationNotAllowedException : Exception
 {
-    public DestinationNotAllowedException(DestinationFailure failure, string host)
+    public DestinationNotAllowedException(DestinationFailure failure)
         : base($"destination not allowed: {failure}")
     {
-        Failure = failure;
-        Host = host;
     }
-
-    public DestinationFailure Failure { get; }
-
-    public string Host { get; }
 }

@@ -51,14 +51,13 @@ internal sealed class RelayNetwork : IDisposable
             ? [literal]
             : await Dns.GetHostAddressesAsync(host, ct).ConfigureAwait(false);
         if (addresses.Length == 0)
-            throw new DestinationNotAllowedException(DestinationFailure.ResolveFailed, host);
+            throw new DestinationNotAllowedException(DestinationFailure.ResolveFailed);
         var permitted = addresses
             .Where(a => !RemoteMediaRules.IsForbidden(a) && (allowPrivate || !RemoteMediaRules.IsPrivate(a)))
             .ToList();
         if (permitted.Count == 0)
             throw new DestinationNotAllowedException(
-                addresses.All(RemoteMediaRules.IsForbidden) ? DestinationFailure.Forbidden : DestinationFailure.PrivateNotAllowed,
-                host);
+                addresses.All(RemoteMediaRules.IsForbidden) ? DestinationFailure.Forbidden : DestinationFailure.PrivateNotAllowed);
         Exception? last = null;
         foreach (var address in permitted)
         {
