@@ -1065,7 +1065,7 @@ public partial class MfH265Decoder : IVideoDecoder
 
     // The IMFAttributes methods are declared again first, in vtable order (see IMFMediaType).
     [ComImport]
-    [Guid("4be8d3d0-0bff-4d9f-ad78-52d7c6f5a411")]
+    [Guid("7fee9e9a-4a89-47a6-899c-b6a53a70fb67")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     private interface IMFActivate : IMFAttributes
     {
