@@ -78,7 +78,7 @@ public partial class MfH265Decoder : IVideoDecoder
 
     [DllImport("mfplat.dll", EntryPoint = "MFTEnumEx", ExactSpelling = true)]
     private static extern int MFTEnumEx(
-        [MarshalAs(UnmanagedType.LPStruct)] Guid category,
+        Guid category,
         uint flags,
         IntPtr pInputType,
         IntPtr pOutputType,
