@@ -4,10 +4,5 @@ namespace StreamMixDisplay;
 
 public partial class App
 {
-    internal static readonly List<string> CrashLogSources = new();
-
-    internal static void WriteCrashLog(string source, string detail)
-    {
-        lock (CrashLogSources) CrashLogSources.Add(source);
-    }
+    internal static void WriteCrashLog(string source, string detail) { }
 }
