@@ -21,8 +21,9 @@ namespace StreamMixDisplay.Decode
                 uint length = BinaryPrimitives.ReadUInt32BigEndian(data.Slice(offset, 4));
                 offset += 4;
                 // The int.MaxValue check comes first so the cast cannot go negative; the overrun
-                // check then stops at a truncated final NAL unit without throwing.
-                if (length == 0 || length > int.MaxValue || offset + (int)length > data.Length)
+                // check, against the bytes left so that no sum overflows, then stops at a
+                // truncated final NAL unit without throwing.
+                if (length == 0 || length > int.MaxValue || (int)length > data.Length - offset)
                 {
                     break;
                 }
@@ -114,7 +115,7 @@ namespace StreamMixDisplay.Decode
                 offset += 4;
                 // The same stop rule as Scan keeps conversion and scanning agreeing on which NAL
                 // units are present.
-                if (length == 0 || length > int.MaxValue || offset + (int)length > data.Length)
+                if (length == 0 || length > int.MaxValue || (int)length > data.Length - offset)
                 {
                     break;
                 }

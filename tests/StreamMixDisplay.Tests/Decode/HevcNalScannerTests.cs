@@ -54,7 +54,7 @@ public class HevcNalScannerTests
         byte[] sps = Nal(33, 20), slice = Nal(1, 50);
         var unit = LengthPrefixed(sps, slice);
         // The second NAL's length claims more bytes than remain.
-        BinaryPrimitives.WriteUInt32BigEndian(unit.AsSpan(4 + sps.Length), 5000);
+        BinaryPrimitives.WriteUInt32BigEndian(unit.AsSpan(4 + sps.Length), int.MaxValue);
 
         var (data, size) = HevcNalScanner.ConvertLengthPrefixedToAnnexB(unit, trailingPadding: 8);
         var scan = HevcNalScanner.Scan(unit);
