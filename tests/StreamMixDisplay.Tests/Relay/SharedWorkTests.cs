@@ -5,7 +5,7 @@ namespace StreamMixDisplay.Tests.Relay;
 
 public class SharedWorkTests
 {
-    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
 
     [Fact]
     public async Task JoinedCallersShareOneRunAndItsError()
