@@ -89,7 +89,7 @@ public static class D3D11DeviceManager {
 
     /// <summary>
     /// Returns early without the lock, so two concurrent first calls can both create a device; the
-    /// first install gets generation 1.
+    /// first install gets generation 1, and the later call releases its own device.
     /// </summary>
     public static void Initialize(int adapterIndex = 0) {
         if (_device != IntPtr.Zero) {
@@ -99,6 +99,11 @@ public static class D3D11DeviceManager {
         CreateDevice(adapterIndex, out var dev, out var ctx, out var featureLevel);
         long installedGeneration;
         lock (_gate) {
+            if (_device != IntPtr.Zero) {
+                Marshal.Release(ctx);
+                Marshal.Release(dev);
+                return;
+            }
             _device = dev;
             _context = ctx;
             installedGeneration = Interlocked.Increment(ref _generation);

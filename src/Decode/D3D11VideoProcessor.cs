@@ -117,14 +117,14 @@ public class D3D11VideoProcessor : IDisposable
     private struct D3D11_VIDEO_PROCESSOR_CONTENT_DESC
     {
         public int InputFrameFormat;
-        public uint InputWidth;
-        public uint InputHeight;
-        public uint OutputWidth;
-        public uint OutputHeight;
         public uint InputFrameRateNumerator;
         public uint InputFrameRateDenominator;
+        public uint InputWidth;
+        public uint InputHeight;
         public uint OutputFrameRateNumerator;
         public uint OutputFrameRateDenominator;
+        public uint OutputWidth;
+        public uint OutputHeight;
         public int Usage;
     }
 

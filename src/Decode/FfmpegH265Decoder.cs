@@ -560,7 +560,7 @@ public class FfmpegH265Decoder : IVideoDecoder
                 return;
             }
 
-            var decoded = CreateSoftwareDecodedFrame(nv12, srcFrame->pts, width, height, epoch);
+            var decoded = CreateSoftwareDecodedFrame(nv12, frame->pts, width, height, epoch);
             // A non-null NV12Data means the DecodedFrame took the rented buffer and will return it
             // through ReturnPooledNv12. Otherwise the finally block here returns it.
             if (decoded.NV12Data is not null)

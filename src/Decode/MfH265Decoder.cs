@@ -131,6 +131,12 @@ public partial class MfH265Decoder : IVideoDecoder
         catch (Exception ex)
         {
             Log.Video.Error($"decoder_create_fail kind=mf reason=hw_decode hw=false {LogErrorFields.Fields(ex)}");
+            // A transform activated before the failure is released before the second one replaces it.
+            if (_decoder != null)
+            {
+                Marshal.ReleaseComObject(_decoder);
+                _decoder = null;
+            }
             CreateDecoder(IntPtr.Zero);
             _hardwareAccelerated = false;
         }
@@ -403,13 +409,29 @@ public partial class MfH265Decoder : IVideoDecoder
 
         while (true)
         {
-            // The array is fresh on each pass, so pSample starts null. The transform is expected
-            // to allocate the output sample itself, and a null sample after a success return is
-            // skipped.
+            // The array is fresh on each pass, so pSample starts null. A transform that neither
+            // provides nor can provide output samples (the software decoder) gets one allocated
+            // here at the size it asks for; a null sample after a success return is skipped.
             var outputBuffers = new MFT_OUTPUT_DATA_BUFFER[1];
             outputBuffers[0].dwStreamID = 0;
+            _decoder.GetOutputStreamInfo(0, out var streamInfo);
+            if ((streamInfo.dwFlags & (MFT_OUTPUT_STREAM_PROVIDES_SAMPLES | MFT_OUTPUT_STREAM_CAN_PROVIDE_SAMPLES)) == 0)
+                outputBuffers[0].pSample = CreateOutputSample(streamInfo.cbSize);
 
             int hr = _decoder.ProcessOutput(0, 1, outputBuffers, out _);
+            // A sample allocated here and left unfilled is released before leaving or renegotiating.
+            if (hr < 0 && outputBuffers[0].pSample != null)
+                Marshal.ReleaseComObject(outputBuffers[0].pSample);
+
+            // 0xC00D6D61 (MF_E_TRANSFORM_STREAM_CHANGE) means the decoder found the stream's
+            // format in the parameter sets. The output type is set again from the types it now
+            // offers, and the frame size is read again from the first sample that follows.
+            if (hr == unchecked((int)0xC00D6D61))
+            {
+                SetNv12OutputType();
+                _resolutionQueried = false;
+                continue;
+            }
 
             // 0xC00D6D72 means the decoder needs more input. It is the normal way out of the loop,
             // so it is kept apart from real failures, even though both currently just stop
@@ -423,9 +445,8 @@ public partial class MfH265Decoder : IVideoDecoder
             var sample = outputBuffers[0].pSample;
             if (sample != null)
             {
-                // The frame size is read once per stream, from the first output sample, and is
-                // cleared again by Flush. A resolution change later in the stream is not picked up
-                // until the next Flush.
+                // The frame size is read from the first output sample, and is read again after
+                // Flush or a stream format change.
                 if (!_resolutionQueried)
                 {
                     IMFMediaType? outType = null;
@@ -459,6 +480,53 @@ public partial class MfH265Decoder : IVideoDecoder
                 {
                     Marshal.ReleaseComObject(sample);
                 }
+            }
+        }
+    }
+
+    private const uint MFT_OUTPUT_STREAM_PROVIDES_SAMPLES = 0x100;
+    private const uint MFT_OUTPUT_STREAM_CAN_PROVIDE_SAMPLES = 0x200;
+
+    private static IMFSample CreateOutputSample(uint size)
+    {
+        Marshal.ThrowExceptionForHR(MFCreateSample(out var sample));
+        IMFMediaBuffer? buffer = null;
+        try
+        {
+            Marshal.ThrowExceptionForHR(MFCreateMemoryBuffer(size, out buffer));
+            sample.AddBuffer(buffer);
+            return sample;
+        }
+        catch
+        {
+            Marshal.ReleaseComObject(sample);
+            throw;
+        }
+        finally
+        {
+            if (buffer != null)
+                Marshal.ReleaseComObject(buffer);
+        }
+    }
+
+    // Picks the first NV12 type that the decoder offers for its output stream.
+    private void SetNv12OutputType()
+    {
+        for (uint i = 0; ; i++)
+        {
+            _decoder!.GetOutputAvailableType(0, i, out var type);
+            try
+            {
+                type.GetGUID(MF_MT_SUBTYPE, out var subtype);
+                if (subtype == MFVideoFormat_NV12)
+                {
+                    _decoder.SetOutputType(0, type, 0);
+                    return;
+                }
+            }
+            finally
+            {
+                Marshal.ReleaseComObject(type);
             }
         }
     }

@@ -152,6 +152,7 @@ public class ReassemblyBuffer
                             $"nal_b={existing.nalLen}->{nalLength} occurrences={count}");
                     }
                     RemoveSequence(key);
+                    NoteDropped(streamId);
                     return null;
                 }
             }

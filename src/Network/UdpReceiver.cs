@@ -2205,6 +2205,9 @@ public class UdpReceiver : IFrameSource, IDisposable
             {
                 attempt.RejectedAsOccupied = occupied;
                 attempt.RejectOccupiedBy = occupiedBy ?? string.Empty;
+                if (!occupied && attempt.Origin == AttemptOrigin.AutoReconnect && _isAutoReconnecting
+                    && attempt.LoopId == _reconnectLoopId)
+                    StopAutoReconnectLocked("rejected");
                 end = EndAttemptLocked(attempt, AttemptState.Rejected, occupied ? "occupied" : "rejected");
                 // This is decided under the same lock as the end, so the retry flag matches the
                 // loop state that FireEnded will see.

@@ -77,3 +77,26 @@ public class VideoSilenceTests
         Assert.False(receiver.IsVideoSilent);
     }
 }
+
+// A class of its own, so it runs beside the link test rather than after it.
+public class ReconnectRejectTests
+{
+    [Fact]
+    public async Task RejectOtherThanOccupiedEndsTheLoop()
+    {
+        using var ipad = new FakeIpad();
+        using var receiver = new UdpReceiver();
+        var ended = new TaskCompletionSource<(AttemptState, bool)>(TaskCreationOptions.RunContinuationsAsynchronously);
+        receiver.OnAttemptEnded += (_, state, _, origin, retry) =>
+        {
+            if (origin == AttemptOrigin.AutoReconnect) ended.TrySetResult((state, retry));
+        };
+        receiver.BeginAttempt("127.0.0.1", ipad.Port, AttemptOrigin.User);
+        await ipad.AckAsync();
+        // The peer stays silent until the link is lost, then rejects the loop's handshake.
+        var request = await ipad.ReceiveAsync("handshake_request", seconds: 15);
+        ipad.Send(new { type = "handshake_reject", seq = (int)request["seq"]!, reason = "busy" });
+        Assert.Equal((AttemptState.Rejected, false), await ended.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.False(receiver.IsAutoReconnecting);
+    }
+}
