@@ -138,9 +138,10 @@ namespace StreamMixDisplay.Models
             get
             {
                 // Rating is used as a star count out of 5, e.g. 3 gives "★★★☆☆"; a value above 5
-                // makes the count of empty stars negative and throws.
+                // shows five full stars.
                 if (Rating <= 0) return "";
-                return new string('★', Rating) + new string('☆', 5 - Rating);
+                var stars = Math.Min(Rating, 5);
+                return new string('★', stars) + new string('☆', 5 - stars);
             }
         }
 

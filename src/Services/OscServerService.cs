@@ -254,7 +254,7 @@ public class OscServerService : IDisposable
                         offset += 4;
                         // A negative size or one running past the end rejects the whole datagram;
                         // a missing size field alone does not.
-                        if (blobSize >= 0 && offset + blobSize <= data.Length)
+                        if (blobSize >= 0 && blobSize <= data.Length - offset)
                         {
                             var blob = new byte[blobSize];
                             Array.Copy(data, offset, blob, 0, blobSize);

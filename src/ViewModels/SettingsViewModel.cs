@@ -155,6 +155,7 @@ public partial class SettingsViewModel : ObservableObject
         RelayCacheLimitGB = 20;
         IpadSearchSource = "youtube";
         IpadSearchFolder = string.Empty;
+        SendToIPadTab = "youtube";
     }
 
     /// <summary>

@@ -57,6 +57,8 @@ public sealed partial class PreviewPanel : UserControl, IPreviewSurface, IDispos
     private SoftwareBitmap? _previousBitmap;
     private volatile bool _disposed;
     private volatile bool _surfaceHidden;
+    /// <summary>Set while software frames show in the image, so the next GPU present shows the swap chain again.</summary>
+    private volatile bool _imageSurfaceActive;
     private long _presentSeq;
     private long _lastPresentedEpoch;
     private long _minLiveEpoch;
@@ -549,6 +551,7 @@ public sealed partial class PreviewPanel : UserControl, IPreviewSurface, IDispos
                     {
                         PreviewImage.Visibility = Visibility.Visible;
                         SwapChain.Visibility = Visibility.Collapsed;
+                        _imageSurfaceActive = true;
                     }
                 }
 
@@ -723,14 +726,15 @@ public sealed partial class PreviewPanel : UserControl, IPreviewSurface, IDispos
         nint pThis, ref DXGI_MATRIX_3X2_F matrix);
 
     /// <summary>
-    /// Applies a DXGI_MATRIX_3X2_F transform that maps the swap chain's buffer size to the SwapChainPanel's pixel size.
+    /// Applies a DXGI_MATRIX_3X2_F transform that maps the swap chain's buffer size to the SwapChainPanel's size.
     /// </summary>
     private void UpdateSwapChainScale()
     {
         if (_disposed) return;
-        // Compute from SwapChain element dims + CompositionScaleX/Y.
-        double displayW = SwapChain.ActualWidth * SwapChain.CompositionScaleX;
-        double displayH = SwapChain.ActualHeight * SwapChain.CompositionScaleY;
+        // The panel applies its own composition scale to the swap chain when it composes it, so
+        // the buffer is mapped to the element's size in DIPs, not in physical pixels.
+        double displayW = SwapChain.ActualWidth;
+        double displayH = SwapChain.ActualHeight;
         // Before layout, the panel has zero size. A matrix built then would scale to nothing, so
         // no transform is applied.
         if (displayW <= 0 || displayH <= 0) return;
@@ -883,10 +887,10 @@ public sealed partial class PreviewPanel : UserControl, IPreviewSurface, IDispos
     {
         // A cheap check off the UI thread avoids queuing work when nothing is hidden. The same
         // check repeats on the UI thread, where the state is final.
-        if (!_placeholderVisible && !_surfaceHidden) return;
+        if (!_placeholderVisible && !_surfaceHidden && !_imageSurfaceActive) return;
         EnqueueGuarded(() =>
         {
-            if (!_placeholderVisible && !_surfaceHidden) return;
+            if (!_placeholderVisible && !_surfaceHidden && !_imageSurfaceActive) return;
             // The placeholder stays until a frame at or above the live epoch floor was presented.
             if ((ulong)Volatile.Read(ref _lastPresentedEpoch) < (ulong)Volatile.Read(ref _minLiveEpoch))
                 return;
@@ -898,6 +902,14 @@ public sealed partial class PreviewPanel : UserControl, IPreviewSurface, IDispos
             // is not the active surface.
             if (restoreSurface && PreviewImage.Visibility != Visibility.Visible)
                 SwapChain.Visibility = Visibility.Visible;
+            // A GPU frame presented after software frames switches the visible surface back to
+            // the swap chain.
+            if (_imageSurfaceActive)
+            {
+                _imageSurfaceActive = false;
+                PreviewImage.Visibility = Visibility.Collapsed;
+                SwapChain.Visibility = Visibility.Visible;
+            }
         });
     }
 

@@ -125,13 +125,15 @@ public sealed partial class SettingsDialog : ContentDialog
             _viewModel.SpoutSenderName = "StreamMix Display";
         _viewModel.AutoDiscover = AutoDiscoverToggle.IsOn;
         _viewModel.ManualIp = manualIp;
-        // The cast truncates any fraction; a NaN from a cleared box has no check here.
-        _viewModel.ManualPort = (int)ManualPortBox.Value;
+        // A cleared NumberBox reports NaN, which saves the default port 8080; otherwise the cast
+        // truncates any fraction.
+        _viewModel.ManualPort = double.IsNaN(ManualPortBox.Value) ? 8080 : (int)ManualPortBox.Value;
         _viewModel.GpuIndex = GpuSelector.SelectedIndex;
         _viewModel.OscHost = OscHostBox.Text.Trim();
         if (string.IsNullOrEmpty(_viewModel.OscHost))
             _viewModel.OscHost = "127.0.0.1";
-        _viewModel.OscPort = (int)OscPortBox.Value;
+        // As above, a cleared box saves the default port 8000.
+        _viewModel.OscPort = double.IsNaN(OscPortBox.Value) ? 8000 : (int)OscPortBox.Value;
         // The old values are captured before assignment so that only real changes are logged.
         var oldRelayCacheEnabled = _viewModel.RelayCacheEnabled;
         var oldRelayCacheLimitGB = _viewModel.RelayCacheLimitGB;

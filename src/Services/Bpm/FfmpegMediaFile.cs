@@ -33,7 +33,7 @@ internal sealed unsafe partial class FfmpegMediaFile : IDisposable {
             if (_loadState != 0) return _loadState == 1;
             var loaded = false;
             try {
-                if (!FfmpegH265Decoder.TryLoadFfmpeg()) { Log.Video.Error("avformat_load result=ffmpeg_unavailable"); return false; }
+                if (!FfmpegH265Decoder.TryLoadFfmpeg()) { Log.Video.Error("avformat_load result=ffmpeg_unavailable"); _loadState = 2; return false; }
                 // Only the libavformat major version the bindings were generated for is accepted.
                 var version = (int)ffmpeg.avformat_version() >>> 16;
                 if (version != 61) Log.Video.Error($"avformat_load result=version_mismatch avformat={version}/{61}");

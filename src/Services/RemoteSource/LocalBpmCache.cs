@@ -390,7 +390,9 @@ internal sealed class LocalBpmCache
             return;
         }
         Log.Source.Notice("local_bpm_abandon reason=timeout");
-        // Released waiters get Pending, not Done.
+        // Released waiters get Pending, not Done. The id is given up too, so a later ask queues it
+        // again.
+        _attempts.Remove(id);
         _paths.Remove(id);
         ResumeWaiters(id, BpmOutcome.Pending);
         // Cancellation is only requested; the body keeps running until the decoder notices, which

@@ -510,7 +510,7 @@ internal sealed class LocalVideoLibrary
         var resolved = SnapshotWithAttributes(path);
         // The snapshot is compared with the stat the id was built from. A change that lands
         // between the two reads answers null instead of a version that does not match the id.
-        return resolved?.FileId == meta.FileId && resolved.Size == meta.Size
+        return resolved is not null && resolved.FileId == meta.FileId && resolved.Size == meta.Size
             && resolved.Modified == meta.LastWriteTime && resolved.Changed == meta.ChangeTime
             ? resolved : null;
     }

@@ -79,12 +79,15 @@ internal sealed class RemoteMediaRelay : IDisposable
     }
 
     /// <summary>
-    /// Registering the same token again replaces its entry. The disk cache applies only when the
-    /// reported length is valid and matches the identity length, so a descriptor is never built on
-    /// a size that disagrees.
+    /// Registering the same token again unregisters the old entry first, so none of its chunks,
+    /// transfers, cache registration or refresh and length work carry over. The disk cache applies
+    /// only when the reported length is valid and matches the identity length, so a descriptor is
+    /// never built on a size that disagrees.
     /// </summary>
     public void Register(string token, RemoteMedia media)
     {
+        if (Contains(token))
+            Unregister(token);
         var length = media.ContentLength is { } reported ? ValidLength(reported) : null;
         var cacheEligible = _cache is not null && _cacheEnabled();
         RelayDiskCache.Descriptor? cache = null;

@@ -45,6 +45,16 @@ public class RelayTests(StandInUpstream up)
     }
 
     [Fact]
+    public async Task TokenRegisteredAgainServesTheNewMedia()
+    {
+        using var relay = new RemoteMediaRelay(64 * 1024, useCache: false);
+        relay.Register("T", Media(await up.TrackAsync(Video, VideoItag)));
+        Assert.Equal(up.Upstream.MediaBytes(Video, VideoItag)[..(64 * 1024)], await relay.ChunkAsync("T", 0, CancellationToken.None));
+        relay.Register("T", Media(await up.TrackAsync(Video, 140)));
+        Assert.Equal(up.Upstream.MediaBytes(Video, 140)[..(64 * 1024)], await relay.ChunkAsync("T", 0, CancellationToken.None));
+    }
+
+    [Fact]
     public async Task NewRelayServesSecondReadFromDiskCache()
     {
         var expected = up.Upstream.MediaBytes(Video, VideoItag);

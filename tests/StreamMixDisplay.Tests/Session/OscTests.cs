@@ -87,6 +87,11 @@ public sealed class OscTests : IDisposable
         var state = await _ipad.ReceiveAsync("deck_state");
         Assert.Equal((2, 0.0), ((int)state["deck"]!, (double)state["bpm"]!));
         Assert.Equal(0f, _vm.DeckStates[1].MusicBPM);
+
+        // A blob whose size field runs past the datagram is rejected, even where the sum overflows.
+        var blob = new byte[4];
+        BinaryPrimitives.WriteInt32BigEndian(blob, int.MaxValue - 3);
+        Assert.Null(OscServerService.ParseOscMessage([.. Padded("/deck/1/artwork"), .. Padded(",b"), .. blob]));
     }
 
     public void Dispose()
