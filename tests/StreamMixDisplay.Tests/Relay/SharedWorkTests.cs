@@ -38,7 +38,8 @@ public class SharedWorkTests
         var workCancelled = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         var work = new SharedWork<byte[]>(async wct =>
         {
-            using var _ = wct.Register(() => workCancelled.TrySetResult());
+            // Not disposed: the work's own exit must not unregister the signal before the token has run it.
+            wct.Register(() => workCancelled.TrySetResult());
             started.SetResult();
             await Task.Delay(Timeout.Infinite, wct);
             return [];
