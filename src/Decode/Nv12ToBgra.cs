@@ -72,16 +72,16 @@ public static class Nv12ToBgra
 
                 // The coefficients are fixed-point with a scale of 256, and the +128 rounds before
                 // the shift. Example: Y=128 with neutral chroma gives (32768+128)>>8 = 128.
-                var b = Clamp((256 * yByte + 403 * (v - 128) + 128) >> 8);
+                var r = Clamp((256 * yByte + 403 * (v - 128) + 128) >> 8);
                 var g = Clamp((256 * yByte - 48 * (u - 128) - 120 * (v - 128) + 128) >> 8);
-                var r = Clamp((256 * yByte + 475 * (u - 128) + 128) >> 8);
+                var b = Clamp((256 * yByte + 475 * (u - 128) + 128) >> 8);
 
                 // The index cannot overflow, since y*width+x is below pixels and pixels*4 fits in
                 // int.
                 var offset = (y * width + x) * 4;
-                dst[offset] = (byte)r;
+                dst[offset] = (byte)b;
                 dst[offset + 1] = (byte)g;
-                dst[offset + 2] = (byte)b;
+                dst[offset + 2] = (byte)r;
                 // Alpha is always opaque, whatever the input.
                 dst[offset + 3] = 255;
             }
