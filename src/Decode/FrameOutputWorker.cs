@@ -251,7 +251,7 @@ namespace StreamMixDisplay.Decode
                         // The start time is read and zeroed atomically so a concurrent
                         // ReportStallIfNeeded either sees the old value, and then fails its
                         // recheck, or sees zero.
-                        var stallled = Interlocked.Exchange(ref _busySinceMs, 0);
+                        var busySince = Interlocked.Exchange(ref _busySinceMs, 0);
                         lock (_gate)
                         {
                             _busy = false;
@@ -262,7 +262,7 @@ namespace StreamMixDisplay.Decode
                         // the latch is reset for the next busy period.
                         if (Interlocked.Exchange(ref _stallReported, 0) != 0)
                         {
-                            Log.Video.Notice($"output_stall stream={_streamId} action=recovered after_ms={Environment.TickCount64 - stallled}");
+                            Log.Video.Notice($"output_stall stream={_streamId} action=recovered after_ms={Environment.TickCount64 - busySince}");
                             NotifyStallChanged();
                         }
                     }
