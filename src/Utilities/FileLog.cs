@@ -487,11 +487,11 @@ public sealed class FileLog
         {
             var name = Path.GetFileName(d.Dir);
             bool isCurrent = string.Equals(name, _launchId, StringComparison.OrdinalIgnoreCase);
-            bool isCleanPreviousLaunch = string.Equals(name, prevUncleanDir, StringComparison.OrdinalIgnoreCase);
+            bool isPreviousUncleanLaunch = string.Equals(name, prevUncleanDir, StringComparison.OrdinalIgnoreCase);
             bool overDirCap = dirCount > 5;
             bool overByteCap = totalSize > 50L * 1024 * 1024;
 
-            if (isCurrent || isCleanPreviousLaunch) continue;
+            if (isCurrent || isPreviousUncleanLaunch) continue;
 
             if (overDirCap || overByteCap)
             {
