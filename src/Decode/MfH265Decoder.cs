@@ -315,7 +315,7 @@ public partial class MfH265Decoder : IVideoDecoder
     {
         if (_decoder == null) return;
 
-        (byte[] rented, int length) = HevcNalScanner.ConvertLengthPrefixedToAnnexB(nalData.Span);
+        (byte[] annexB, int length) = HevcNalScanner.ConvertLengthPrefixedToAnnexB(nalData.Span);
         // A zero length means the conversion produced nothing to decode.
         if (length == 0) return;
 
@@ -331,7 +331,7 @@ public partial class MfH265Decoder : IVideoDecoder
             buffer.Lock(out var destBuffer, out _, out _);
             try
             {
-                new ReadOnlySpan<byte>(rented, 0, length).CopyTo(
+                new ReadOnlySpan<byte>(annexB, 0, length).CopyTo(
                     new Span<byte>(destBuffer.ToPointer(), length));
             }
             finally
