@@ -628,10 +628,10 @@ public partial class MfH265Decoder : IVideoDecoder
         {
             sample.GetBufferByIndex(0, out buffer);
 
-            IMFDXGIBufferInterface? dxgiBuffer;
+            IMFDXGIBuffer? dxgiBuffer;
             try
             {
-                dxgiBuffer = (IMFDXGIBufferInterface)buffer;
+                dxgiBuffer = (IMFDXGIBuffer)buffer;
             }
             catch (InvalidCastException)
             {
@@ -1257,7 +1257,7 @@ public partial class MfH265Decoder : IVideoDecoder
     [ComImport]
     [Guid("e7174cfa-1c9e-48b1-8866-626226bfc258")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    private interface IMFDXGIBufferInterface
+    private interface IMFDXGIBuffer
     {
         void GetResource([MarshalAs(UnmanagedType.LPStruct)] Guid riid, out IntPtr ppvObject);
         void GetSubresource(out uint pdwSubresource);
