@@ -96,7 +96,7 @@ public sealed class FileLog
         _pid = Environment.ProcessId;
         _manifest = new Manifest
         {
-            VocabVersion = 4,
+            VocabVersion = AppConfig.Logging.VocabVersion,
             LaunchId = _launchId,
             Pid = _pid,
             StartedAt = Timestamp(DateTime.UtcNow),
@@ -154,7 +154,7 @@ public sealed class FileLog
         try { PruneOldLaunches(); }
         catch (Exception ex) { Log.App.Error("ring_flush_fail reason=prune " + LogErrorFields.Fields(ex)); }
 
-        var interval = TimeSpan.FromSeconds(30);
+        var interval = TimeSpan.FromSeconds(AppConfig.Logging.FlushIntervalSeconds);
         _flushTimer = new System.Threading.Timer(_ => SafeFlush(), null, interval, interval);
 
         // 직전 실행 판정과 launch_id(왼쪽 8자)·pid.
@@ -195,7 +195,7 @@ public sealed class FileLog
                 _pendingBytes += line.Length;
                 _pendingFirstTs ??= ts;
                 _pendingLastTs = ts;
-                overflow = _pendingBytes >= 256 * 1024;
+                overflow = _pendingBytes >= AppConfig.Logging.PendingFlushThresholdBytes;
             }
 
             // 버퍼는 절대 무한 성장하지 않는다.
@@ -220,7 +220,7 @@ public sealed class FileLog
         // 5초 스로틀 — 최근 플러시에서 경과가 5초 미만이면 예약 자체를 생략.
         var sinceFlush = (DateTime.UtcNow.Ticks - Interlocked.Read(ref _lastFlushAtTicks))
             / (double)TimeSpan.TicksPerSecond;
-        if (sinceFlush >= 0 && sinceFlush < 5.0) return;
+        if (sinceFlush >= 0 && sinceFlush < AppConfig.Logging.ErrorFlushDebounceSeconds) return;
 
         lock (_errorFlushLock)
         {
@@ -230,7 +230,7 @@ public sealed class FileLog
             {
                 _errorFlushTimer?.Dispose();
                 _errorFlushTimer = new System.Threading.Timer(_ => OnErrorFlushTimer(), null,
-                    TimeSpan.FromSeconds(1), Timeout.InfiniteTimeSpan); // 1회성
+                    TimeSpan.FromSeconds(AppConfig.Logging.ErrorFlushDelaySeconds), Timeout.InfiniteTimeSpan); // 1회성
                 return;
             }
             catch { _errorFlushPending = 0; } // 예약 실패 — 다음 발화에 맡김
@@ -391,7 +391,7 @@ public sealed class FileLog
             total = TotalSegmentBytesLocked();
         }
 
-        if (!enforceCap || total <= 10 * 1024 * 1024) return;
+        if (!enforceCap || total <= AppConfig.Logging.PerLaunchCapBytes) return;
 
         // 실행당 상한 10 MiB 초과 — 매니페스트에 truncated 표시.
         lock (_stateLock)
@@ -488,8 +488,8 @@ public sealed class FileLog
             var name = Path.GetFileName(d.Dir);
             bool isCurrent = string.Equals(name, _launchId, StringComparison.OrdinalIgnoreCase);
             bool isPreviousUncleanLaunch = string.Equals(name, prevUncleanDir, StringComparison.OrdinalIgnoreCase);
-            bool overDirCap = dirCount > 5;
-            bool overByteCap = totalSize > 50L * 1024 * 1024;
+            bool overDirCap = dirCount > AppConfig.Logging.KeepLaunches;
+            bool overByteCap = totalSize > AppConfig.Logging.TotalCapBytes;
 
             if (isCurrent || isPreviousUncleanLaunch) continue;
 

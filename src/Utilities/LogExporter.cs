@@ -93,7 +93,7 @@ public static class LogExporter
             Device = Log.Hash(Environment.MachineName),
             ExportedAt = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture),
             Scope = scopeLabel,
-            VocabVersion = 4,
+            VocabVersion = AppConfig.Logging.VocabVersion,
         });
         foreach (string launchDir in launchDirs)
         {
