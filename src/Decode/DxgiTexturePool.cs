@@ -56,7 +56,7 @@ public class DxgiTexturePool : IDisposable
     [UnmanagedFunctionPointer(CallingConvention.StdCall)]
     private delegate int CreateTexture2DDelegate(nint device, ref D3D11_TEXTURE2D_DESC desc, nint pInitialData, out nint ppTexture2D);
 
-    public DxgiTexturePool(nint d3d11Device, int width, int height, int format, bool shared = false, int count = 4)
+    public DxgiTexturePool(nint d3d11Device, int width, int height, int format, bool shared = false, int count = DefaultPoolSize)
     {
         if (d3d11Device == nint.Zero)
         {
