@@ -61,8 +61,7 @@ public class DecodePipelineWorker : IDisposable
                     long? occurrences = LogThrottle.Gate("decode_fail_worker", 60);
                     if (occurrences is not null)
                     {
-                        string error = LogErrorFields.Fields(ex);
-                        Log.Video.Error($"decode_fail reason=submit {error} occurrences={occurrences}");
+                        Log.Video.Error($"decode_fail reason=submit {LogErrorFields.Fields(ex)} occurrences={occurrences}");
                     }
                 }
             }

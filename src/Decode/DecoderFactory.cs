@@ -56,8 +56,7 @@ public static class DecoderFactory
             long? occurrences = LogThrottle.Gate("decoder_create_fail_ffmpeg", 10);
             if (occurrences is not null)
             {
-                string error = LogErrorFields.Fields(ffmpegEx);
-                Log.Video.Error($"decoder_create_fail kind=ffmpeg {error} occurrences={occurrences}");
+                Log.Video.Error($"decoder_create_fail kind=ffmpeg {LogErrorFields.Fields(ffmpegEx)} occurrences={occurrences}");
             }
         }
 
