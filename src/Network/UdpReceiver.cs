@@ -405,9 +405,9 @@ public class UdpReceiver : IFrameSource, IDisposable
                     }
                     OpenSocket(attempt, addr);
                 }
-                catch (Exception ackEx)
+                catch (Exception ex)
                 {
-                    Log.Network.Error($"crash_unhandled source=host_resolve {LogErrorFields.Fields(ackEx)}");
+                    Log.Network.Error($"crash_unhandled source=host_resolve {LogErrorFields.Fields(ex)}");
                     EndAttempt(attempt, AttemptState.Failed, "resolve");
                 }
             }, TaskScheduler.Default);
@@ -833,9 +833,9 @@ public class UdpReceiver : IFrameSource, IDisposable
             }
             FireEnded(attempt, result);
         }
-        catch (Exception ackEx)
+        catch (Exception ex)
         {
-            Log.Network.Error($"crash_unhandled source=connection_timeout {LogErrorFields.Fields(ackEx)}");
+            Log.Network.Error($"crash_unhandled source=connection_timeout {LogErrorFields.Fields(ex)}");
         }
     }
 
@@ -943,9 +943,9 @@ public class UdpReceiver : IFrameSource, IDisposable
                 OnLinkDegradedChanged?.Invoke(attempt.Epoch, shouldDegrade);
             }
         }
-        catch (Exception ackEx)
+        catch (Exception ex)
         {
-            Log.Heartbeat.Error($"crash_unhandled source=link_check {LogErrorFields.Fields(ackEx)}");
+            Log.Heartbeat.Error($"crash_unhandled source=link_check {LogErrorFields.Fields(ex)}");
         }
     }
 
@@ -1060,9 +1060,9 @@ public class UdpReceiver : IFrameSource, IDisposable
         {
             OnReconnectAttempt?.Invoke(attemptNumber);
         }
-        catch (Exception ackEx)
+        catch (Exception ex)
         {
-            Log.Network.Error($"crash_unhandled source=reconnect_notify {LogErrorFields.Fields(ackEx)}");
+            Log.Network.Error($"crash_unhandled source=reconnect_notify {LogErrorFields.Fields(ex)}");
         }
 
         // Re-check under the lock, so an attempt that arrived since the capture above wins
