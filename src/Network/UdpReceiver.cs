@@ -2480,7 +2480,7 @@ public class UdpReceiver : IFrameSource, IDisposable
             _ = LogThrottle.Gate($"frag_drop_inactive_{header.StreamId}", 300);
             return;
         }
-        int payloadLength = data.Length - 15;
+        int payloadLength = data.Length - StreamPacketHeader.HeaderSize;
         // The header takes the first 15 bytes, so 1265 is the largest payload that keeps a whole
         // packet within 1280 bytes. For example, a 1280-byte datagram carries 1265 payload bytes,
         // and a 1281-byte one is rejected here.
@@ -2492,7 +2492,7 @@ public class UdpReceiver : IFrameSource, IDisposable
             return;
         }
 
-        var payload = data.AsSpan(15, payloadLength);
+        var payload = data.AsSpan(StreamPacketHeader.HeaderSize, payloadLength);
         // A fragment is well framed when its index lies below a nonzero total. A single-fragment
         // unit must also be index 0 with its NAL length equal to the payload length.
         bool fragmentFramingValid = header.TotalFragments != 0
