@@ -1269,7 +1269,7 @@ public class UdpReceiver : IFrameSource, IDisposable
             return false;
         }
         // The packet must fit within 1280 bytes.
-        if (packet.Length > 1280)
+        if (packet.Length > AppConfig.Network.MaxControlJsonBytes)
         {
             Log.Network.Error($"json_build_fail msg=load_video reason=too_long size_b={packet.Length}");
             return false;
@@ -1319,7 +1319,7 @@ public class UdpReceiver : IFrameSource, IDisposable
             Log.Network.Error($"json_build_fail msg=video_bpm {LogErrorFields.Fields(ex)}");
             return false;
         }
-        if (packet.Length > 1280)
+        if (packet.Length > AppConfig.Network.MaxControlJsonBytes)
         {
             Log.Network.Error($"json_build_fail msg=video_bpm reason=too_long size_b={packet.Length}");
             return false;
@@ -1584,7 +1584,7 @@ public class UdpReceiver : IFrameSource, IDisposable
             var datagram = Build();
             var data = Encoding.UTF8.GetBytes(datagram);
             // Trim the longer text field one text element at a time until the datagram fits.
-            while (data.Length > 1280 && (title.Length > 0 || artist.Length > 0))
+            while (data.Length > AppConfig.Network.MaxControlJsonBytes && (title.Length > 0 || artist.Length > 0))
             {
                 // Ties go to the artist, so the title is trimmed only while it is strictly longer
                 // in encoded bytes.
@@ -1633,7 +1633,7 @@ public class UdpReceiver : IFrameSource, IDisposable
         // Elements are removed from the end until the byte budget fits, so a multi-byte grapheme
         // is never split. For example, 64 four-byte emoji (256 bytes) come down to 48 elements
         // (192 bytes).
-        while (elements.Count > 0 && budget > 192)
+        while (elements.Count > 0 && budget > AppConfig.Network.DeckStateTextMaxBytes)
         {
             budget -= Encoding.UTF8.GetByteCount(elements[^1]);
             elements.RemoveAt(elements.Count - 1);
@@ -2484,7 +2484,7 @@ public class UdpReceiver : IFrameSource, IDisposable
         // The header takes the first 15 bytes, so 1265 is the largest payload that keeps a whole
         // packet within 1280 bytes. For example, a 1280-byte datagram carries 1265 payload bytes,
         // and a 1281-byte one is rejected here.
-        if (payloadLength > 1265)
+        if (payloadLength > AppConfig.Network.MaxFragmentPayloadBytes)
         {
             if (LogThrottle.Gate($"frag_invalid_payload_{header.StreamId}", 120) is { } occurrences)
                 Log.Video.Error($"frag_invalid reason=payload_too_large stream={header.StreamId} seq={header.Sequence} " +
