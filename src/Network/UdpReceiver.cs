@@ -737,7 +737,7 @@ public class UdpReceiver : IFrameSource, IDisposable
             type = "handshake_request",
             device = Environment.MachineName,
             seq,
-            protocolVersion = 3,
+            protocolVersion = AppConfig.Versioning.ProtocolVersion,
             appVersion = AppConfig.Versioning.AppVersion,
             features = AppConfig.Versioning.SupportedFeatures,
             peerID = AppConfig.Network.PeerId,
@@ -750,7 +750,7 @@ public class UdpReceiver : IFrameSource, IDisposable
             socket.Send(data, data.Length);
             Log.Session.Notice(
                 $"handshake_send seq={seq} link_id={ShortLinkId(attempt.LinkId)} " +
-                $"pv=3 " +
+                $"pv={AppConfig.Versioning.ProtocolVersion} " +
                 $"features={string.Join(",", AppConfig.Versioning.SupportedFeatures)}");
         }
         catch (ObjectDisposedException) { }
@@ -2328,7 +2328,7 @@ public class UdpReceiver : IFrameSource, IDisposable
         }
         // The version field is absent for legacy peers.
         VersionCompatibility compat = peerPV == null ? VersionCompatibility.Legacy
-            : peerPV.Value == 3
+            : peerPV.Value == AppConfig.Versioning.ProtocolVersion
                 ? VersionCompatibility.Match
                 : VersionCompatibility.Mismatch;
         bool wasBlocked = attempt.IsVideoBlockedByVersion;
@@ -2354,7 +2354,7 @@ public class UdpReceiver : IFrameSource, IDisposable
                 break;
             case VersionCompatibility.Mismatch:
                 Log.Session.Error(
-                    $"version_mismatch local=3 peer={info.ProtocolVersion} " +
+                    $"version_mismatch local={AppConfig.Versioning.ProtocolVersion} peer={info.ProtocolVersion} " +
                     $"peer_app={Log.Sanitize(info.AppVersion)} features={features} gen={epoch}");
                 break;
             default:
