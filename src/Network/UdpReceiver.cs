@@ -2694,7 +2694,7 @@ public class UdpReceiver : IFrameSource, IDisposable
 
         public readonly ReassemblyBuffer Reassembly = new();
         public readonly FragmentSequenceWindow SeqWindow = new();
-        public readonly VideoLiveness Liveness = new(3.0, 1.0);
+        public readonly VideoLiveness Liveness = new(AppConfig.Network.VideoSilenceThresholdSeconds, AppConfig.Network.StreamStopGraceSeconds);
         public readonly long[] StatFrames = new long[3];
         public readonly long[] StatDropped = new long[3];
         public readonly long[] StatDroppedQueue = new long[3];
