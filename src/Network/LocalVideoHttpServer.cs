@@ -345,7 +345,7 @@ internal sealed partial class LocalVideoHttpServer : IDisposable
     {
         try
         {
-            await Task.Delay(TimeSpan.FromSeconds(1), _stopCts.Token).ConfigureAwait(false);
+            await Task.Delay(TimeSpan.FromSeconds(AppConfig.Relay.ListenerRestartDelaySeconds), _stopCts.Token).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
         {
@@ -828,7 +828,7 @@ internal sealed partial class LocalVideoHttpServer : IDisposable
     private async Task<byte[]?> ReceiveHeaderAsync(NetworkStream stream, CancellationToken stopToken)
     {
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(stopToken);
-        timeout.CancelAfter(TimeSpan.FromSeconds(10));
+        timeout.CancelAfter(TimeSpan.FromSeconds(AppConfig.Relay.HeaderReceiveTimeoutSeconds));
         // The pool may hand back a larger array, but every read is capped at
         // MaxRequestHeaderBytes, so the limit stays at 64KB.
         var buffer = Buffers.ArrayPool<byte>.Shared.Rent(MaxRequestHeaderBytes);
@@ -1110,7 +1110,7 @@ internal sealed partial class LocalVideoHttpServer : IDisposable
     private static async Task SendAsync(NetworkStream stream, ReadOnlyMemory<byte> data, CancellationToken stopToken)
     {
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(stopToken);
-        timeout.CancelAfter(TimeSpan.FromSeconds(15));
+        timeout.CancelAfter(TimeSpan.FromSeconds(AppConfig.Relay.SendIdleTimeoutSeconds));
         try
         {
             await stream.WriteAsync(data, timeout.Token).ConfigureAwait(false);
@@ -1351,7 +1351,7 @@ internal sealed partial class LocalVideoHttpServer : IDisposable
                 _lastStatsTicks = now;
                 return;
             }
-            if (System.Diagnostics.Stopwatch.GetElapsedTime(_lastStatsTicks, now).TotalSeconds < 10)
+            if (System.Diagnostics.Stopwatch.GetElapsedTime(_lastStatsTicks, now).TotalSeconds < AppConfig.Relay.StatsIntervalSeconds)
             {
                 return;
             }
