@@ -110,7 +110,6 @@ internal sealed partial class LocalVideoHttpServer : IDisposable
             {
                 _fileVerifiers[token] = verify;
             }
-            var count = _files.Count;
         }
         return token;
     }
@@ -150,7 +149,6 @@ internal sealed partial class LocalVideoHttpServer : IDisposable
             _fileVerifiers.Remove(token);
             _playlists.Remove(token);
             wasRemote = _remoteTokens.Remove(token);
-            var count = _files.Count;
         }
 
         if (wasRemote)
@@ -371,8 +369,7 @@ internal sealed partial class LocalVideoHttpServer : IDisposable
                 // The retry passes a null port, so the next attempt binds an OS-assigned port
                 // instead of repeating a preferred port that keeps failing.
                 _restartGeneration++;
-                var retryGeneration = _restartGeneration;
-                _ = RestartAfterDelayAsync(retryGeneration, null);
+                _ = RestartAfterDelayAsync(_restartGeneration, null);
             }
         }
     }
