@@ -1025,11 +1025,10 @@ public class UdpReceiver : IFrameSource, IDisposable
         _reconnectNextAtMs = delaySeconds > 0
             ? Environment.TickCount64 + (long)Math.Ceiling(delaySeconds * 1000)
             : null;
-        int id = loopId;
         // Each arm gets a new generation, so a callback that was already queued from a replaced
         // timer returns at the first check in AttemptReconnect.
         int gen = ++_reconnectScheduleGen;
-        _reconnectTimer = new Timer(_ => AttemptReconnect(id, gen), null,
+        _reconnectTimer = new Timer(_ => AttemptReconnect(loopId, gen), null,
             TimeSpan.FromSeconds(delaySeconds), Timeout.InfiniteTimeSpan);
     }
 
@@ -1176,8 +1175,7 @@ public class UdpReceiver : IFrameSource, IDisposable
             return endpoint is not null && IPAddress.IsLoopback(endpoint.Address);
         }
 
-        bool connectedPeerIsLoopback = IsLoopbackRemote((a.Client?.Client.RemoteEndPoint as IPEndPoint));
-        return connectedPeerIsLoopback;
+        return IsLoopbackRemote(a.Client?.Client.RemoteEndPoint as IPEndPoint);
     }
 
     // First IPv4 address of an up, non-loopback interface, skipping link-local addresses.
@@ -1832,9 +1830,7 @@ public class UdpReceiver : IFrameSource, IDisposable
             return;
         foreach (var stream in changedStreams)
         {
-            byte changedStreamId = stream.Stream;
-            long silenceMilliseconds = stream.DurationMilliseconds;
-            Log.Video.Error($"video_silence stream={changedStreamId} silence_ms={silenceMilliseconds}");
+            Log.Video.Error($"video_silence stream={stream.Stream} silence_ms={stream.DurationMilliseconds}");
         }
         InvokeGuarded("video_silence", () => OnVideoSilenceChanged?.Invoke(attempt.Epoch));
     }
