@@ -144,8 +144,7 @@ public class ReassemblyBuffer
                 // whole frame, not just this fragment.
                 if (existing.total != totalFragments || existing.nalLen != nalLength)
                 {
-                    var mismatchLog = LogThrottle.Gate($"frag_invalid_header_{streamId}", 120);
-                    if (mismatchLog is { } count)
+                    if (LogThrottle.Gate($"frag_invalid_header_{streamId}", 120) is { } count)
                     {
                         Log.Video.Error($"frag_invalid reason=header_mismatch stream={streamId} " +
                             $"seq={sequence} total={existing.total}->{totalFragments} " +
@@ -191,8 +190,7 @@ public class ReassemblyBuffer
             // forwarding them.
             if (completeData.Length != nalLen)
             {
-                var lengthMismatchLog = LogThrottle.Gate($"frag_invalid_length_{streamId}", 120);
-                if (lengthMismatchLog is { } count)
+                if (LogThrottle.Gate($"frag_invalid_length_{streamId}", 120) is { } count)
                 {
                     Log.Video.Error($"frag_invalid reason=length_mismatch stream={streamId} seq={sequence} " +
                         $"size_b={completeData.Length} nal_b={nalLen} occurrences={count}");
@@ -229,10 +227,9 @@ public class ReassemblyBuffer
 
         RemoveSequence(victim);
         NoteDropped(victim.streamId);
-        var evictLog = LogThrottle.Gate("frag_evict", 60);
         // The throttled count is fetched and discarded, so eviction logs nothing. The gate still
         // counts occurrences.
-        if (evictLog is { } count) { _ = count; }
+        if (LogThrottle.Gate("frag_evict", 60) is { } count) { _ = count; }
         return true;
     }
 
@@ -256,8 +253,7 @@ public class ReassemblyBuffer
         {
             if (!fragDict.ContainsKey(i))
             {
-                var logVal = LogThrottle.Gate($"frag_missing_{key.streamId}", 120);
-                if (logVal is { } count)
+                if (LogThrottle.Gate($"frag_missing_{key.streamId}", 120) is { } count)
                 {
                     Log.Video.Error($"frag_missing stream={key.streamId} seq={key.sequence} frags={i}/{total} occurrences={count}");
                 }
@@ -309,8 +305,7 @@ public class ReassemblyBuffer
             RemoveSequence(key);
             NoteDropped(key.Item1);
         }
-        var evictLog = LogThrottle.Gate("frag_sweep", 60);
-        if (evictLog is { } count) { _ = count; }
+        if (LogThrottle.Gate("frag_sweep", 60) is { } count) { _ = count; }
     }
 
     private void CleanupOldBuffers(byte streamId, ulong currentSequence)
