@@ -1253,12 +1253,12 @@ public class UdpReceiver : IFrameSource, IDisposable
         byte[] packet;
         try
         {
-            string? escapedTitle = string.IsNullOrEmpty(title) ? null : TruncateDeckText(title);
+            string? truncatedTitle = string.IsNullOrEmpty(title) ? null : TruncateDeckText(title);
             packet = Encoding.UTF8.GetBytes(
-                escapedTitle is null
+                truncatedTitle is null
                     ? JsonSerializer.Serialize(new { type = "load_video", target, url }, ControlJsonOptions)
                     : JsonSerializer.Serialize(
-                        new { type = "load_video", target, url, title = escapedTitle },
+                        new { type = "load_video", target, url, title = truncatedTitle },
                         ControlJsonOptions));
         }
         catch (Exception ex) when (ex is JsonException or EncoderFallbackException)
