@@ -769,7 +769,7 @@ internal sealed partial class LocalVideoHttpServer : IDisposable
         }
     }
 
-    // REQ: REQ-013 수신 중단 보장: 클라이언트가 응답 전송 도중 끊기면 중계 중인
+    // 수신 중단 보장: 클라이언트가 응답 전송 도중 끊기면 중계 중인
     // 원격 수신의 취소 토큰을 곧바로 취소해 출처 쪽 수신을 중단한다. 응답 완료·연결
     // 정리 시 이 감시도 함께 거둬진다.
     private static async Task WatchClientGoneAsync(NetworkStream stream, CancellationTokenSource requestCts)
@@ -1059,7 +1059,7 @@ internal sealed partial class LocalVideoHttpServer : IDisposable
             }
         }
 
-        // REQ: 스트리밍 계약 종결 — `using`이 전송 성공 완료·중단·예외 모든 경로에서 한 번만 닫는다(사용 완료 후 무효화·정리, SRS §5.5).
+        // 스트리밍 계약 종결 — `using`이 전송 성공 완료·중단·예외 모든 경로에서 한 번만 닫는다(사용 완료 후 무효화·정리, SRS §5.5).
         using (file)
         {
             // Both ends are inclusive. For example, start 100 and end 199 send 100 bytes.
