@@ -110,7 +110,6 @@ internal sealed partial class LocalVideoHttpServer : IDisposable
             {
                 _fileVerifiers[token] = verify;
             }
-            var count = _files.Count;
         }
         return token;
     }
@@ -150,7 +149,6 @@ internal sealed partial class LocalVideoHttpServer : IDisposable
             _fileVerifiers.Remove(token);
             _playlists.Remove(token);
             wasRemote = _remoteTokens.Remove(token);
-            var count = _files.Count;
         }
 
         if (wasRemote)
@@ -345,7 +343,7 @@ internal sealed partial class LocalVideoHttpServer : IDisposable
     {
         try
         {
-            await Task.Delay(TimeSpan.FromSeconds(1), _stopCts.Token).ConfigureAwait(false);
+            await Task.Delay(TimeSpan.FromSeconds(AppConfig.Relay.ListenerRestartDelaySeconds), _stopCts.Token).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
         {
@@ -371,8 +369,7 @@ internal sealed partial class LocalVideoHttpServer : IDisposable
                 // The retry passes a null port, so the next attempt binds an OS-assigned port
                 // instead of repeating a preferred port that keeps failing.
                 _restartGeneration++;
-                var retryGeneration = _restartGeneration;
-                _ = RestartAfterDelayAsync(retryGeneration, null);
+                _ = RestartAfterDelayAsync(_restartGeneration, null);
             }
         }
     }
@@ -772,7 +769,7 @@ internal sealed partial class LocalVideoHttpServer : IDisposable
         }
     }
 
-    // REQ: REQ-013 수신 중단 보장: 클라이언트가 응답 전송 도중 끊기면 중계 중인
+    // 수신 중단 보장: 클라이언트가 응답 전송 도중 끊기면 중계 중인
     // 원격 수신의 취소 토큰을 곧바로 취소해 출처 쪽 수신을 중단한다. 응답 완료·연결
     // 정리 시 이 감시도 함께 거둬진다.
     private static async Task WatchClientGoneAsync(NetworkStream stream, CancellationTokenSource requestCts)
@@ -828,7 +825,7 @@ internal sealed partial class LocalVideoHttpServer : IDisposable
     private async Task<byte[]?> ReceiveHeaderAsync(NetworkStream stream, CancellationToken stopToken)
     {
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(stopToken);
-        timeout.CancelAfter(TimeSpan.FromSeconds(10));
+        timeout.CancelAfter(TimeSpan.FromSeconds(AppConfig.Relay.HeaderReceiveTimeoutSeconds));
         // The pool may hand back a larger array, but every read is capped at
         // MaxRequestHeaderBytes, so the limit stays at 64KB.
         var buffer = Buffers.ArrayPool<byte>.Shared.Rent(MaxRequestHeaderBytes);
@@ -1062,7 +1059,7 @@ internal sealed partial class LocalVideoHttpServer : IDisposable
             }
         }
 
-        // REQ: 스트리밍 계약 종결 — `using`이 전송 성공 완료·중단·예외 모든 경로에서 한 번만 닫는다(사용 완료 후 무효화·정리, SRS §5.5).
+        // 스트리밍 계약 종결 — `using`이 전송 성공 완료·중단·예외 모든 경로에서 한 번만 닫는다(사용 완료 후 무효화·정리, SRS §5.5).
         using (file)
         {
             // Both ends are inclusive. For example, start 100 and end 199 send 100 bytes.
@@ -1110,7 +1107,7 @@ internal sealed partial class LocalVideoHttpServer : IDisposable
     private static async Task SendAsync(NetworkStream stream, ReadOnlyMemory<byte> data, CancellationToken stopToken)
     {
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(stopToken);
-        timeout.CancelAfter(TimeSpan.FromSeconds(15));
+        timeout.CancelAfter(TimeSpan.FromSeconds(AppConfig.Relay.SendIdleTimeoutSeconds));
         try
         {
             await stream.WriteAsync(data, timeout.Token).ConfigureAwait(false);
@@ -1351,7 +1348,7 @@ internal sealed partial class LocalVideoHttpServer : IDisposable
                 _lastStatsTicks = now;
                 return;
             }
-            if (System.Diagnostics.Stopwatch.GetElapsedTime(_lastStatsTicks, now).TotalSeconds < 10)
+            if (System.Diagnostics.Stopwatch.GetElapsedTime(_lastStatsTicks, now).TotalSeconds < AppConfig.Relay.StatsIntervalSeconds)
             {
                 return;
             }

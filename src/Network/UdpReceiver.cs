@@ -405,9 +405,9 @@ public class UdpReceiver : IFrameSource, IDisposable
                     }
                     OpenSocket(attempt, addr);
                 }
-                catch (Exception ackEx)
+                catch (Exception ex)
                 {
-                    Log.Network.Error($"crash_unhandled source=host_resolve {LogErrorFields.Fields(ackEx)}");
+                    Log.Network.Error($"crash_unhandled source=host_resolve {LogErrorFields.Fields(ex)}");
                     EndAttempt(attempt, AttemptState.Failed, "resolve");
                 }
             }, TaskScheduler.Default);
@@ -737,7 +737,7 @@ public class UdpReceiver : IFrameSource, IDisposable
             type = "handshake_request",
             device = Environment.MachineName,
             seq,
-            protocolVersion = 3,
+            protocolVersion = AppConfig.Versioning.ProtocolVersion,
             appVersion = AppConfig.Versioning.AppVersion,
             features = AppConfig.Versioning.SupportedFeatures,
             peerID = AppConfig.Network.PeerId,
@@ -750,7 +750,7 @@ public class UdpReceiver : IFrameSource, IDisposable
             socket.Send(data, data.Length);
             Log.Session.Notice(
                 $"handshake_send seq={seq} link_id={ShortLinkId(attempt.LinkId)} " +
-                $"pv=3 " +
+                $"pv={AppConfig.Versioning.ProtocolVersion} " +
                 $"features={string.Join(",", AppConfig.Versioning.SupportedFeatures)}");
         }
         catch (ObjectDisposedException) { }
@@ -833,9 +833,9 @@ public class UdpReceiver : IFrameSource, IDisposable
             }
             FireEnded(attempt, result);
         }
-        catch (Exception ackEx)
+        catch (Exception ex)
         {
-            Log.Network.Error($"crash_unhandled source=connection_timeout {LogErrorFields.Fields(ackEx)}");
+            Log.Network.Error($"crash_unhandled source=connection_timeout {LogErrorFields.Fields(ex)}");
         }
     }
 
@@ -943,9 +943,9 @@ public class UdpReceiver : IFrameSource, IDisposable
                 OnLinkDegradedChanged?.Invoke(attempt.Epoch, shouldDegrade);
             }
         }
-        catch (Exception ackEx)
+        catch (Exception ex)
         {
-            Log.Heartbeat.Error($"crash_unhandled source=link_check {LogErrorFields.Fields(ackEx)}");
+            Log.Heartbeat.Error($"crash_unhandled source=link_check {LogErrorFields.Fields(ex)}");
         }
     }
 
@@ -1025,11 +1025,10 @@ public class UdpReceiver : IFrameSource, IDisposable
         _reconnectNextAtMs = delaySeconds > 0
             ? Environment.TickCount64 + (long)Math.Ceiling(delaySeconds * 1000)
             : null;
-        int id = loopId;
         // Each arm gets a new generation, so a callback that was already queued from a replaced
         // timer returns at the first check in AttemptReconnect.
         int gen = ++_reconnectScheduleGen;
-        _reconnectTimer = new Timer(_ => AttemptReconnect(id, gen), null,
+        _reconnectTimer = new Timer(_ => AttemptReconnect(loopId, gen), null,
             TimeSpan.FromSeconds(delaySeconds), Timeout.InfiniteTimeSpan);
     }
 
@@ -1060,9 +1059,9 @@ public class UdpReceiver : IFrameSource, IDisposable
         {
             OnReconnectAttempt?.Invoke(attemptNumber);
         }
-        catch (Exception ackEx)
+        catch (Exception ex)
         {
-            Log.Network.Error($"crash_unhandled source=reconnect_notify {LogErrorFields.Fields(ackEx)}");
+            Log.Network.Error($"crash_unhandled source=reconnect_notify {LogErrorFields.Fields(ex)}");
         }
 
         // Re-check under the lock, so an attempt that arrived since the capture above wins
@@ -1176,8 +1175,7 @@ public class UdpReceiver : IFrameSource, IDisposable
             return endpoint is not null && IPAddress.IsLoopback(endpoint.Address);
         }
 
-        bool connectedPeerIsLoopback = IsLoopbackRemote((a.Client?.Client.RemoteEndPoint as IPEndPoint));
-        return connectedPeerIsLoopback;
+        return IsLoopbackRemote(a.Client?.Client.RemoteEndPoint as IPEndPoint);
     }
 
     // First IPv4 address of an up, non-loopback interface, skipping link-local addresses.
@@ -1255,12 +1253,12 @@ public class UdpReceiver : IFrameSource, IDisposable
         byte[] packet;
         try
         {
-            string? escapedTitle = string.IsNullOrEmpty(title) ? null : TruncateDeckText(title);
+            string? truncatedTitle = string.IsNullOrEmpty(title) ? null : TruncateDeckText(title);
             packet = Encoding.UTF8.GetBytes(
-                escapedTitle is null
+                truncatedTitle is null
                     ? JsonSerializer.Serialize(new { type = "load_video", target, url }, ControlJsonOptions)
                     : JsonSerializer.Serialize(
-                        new { type = "load_video", target, url, title = escapedTitle },
+                        new { type = "load_video", target, url, title = truncatedTitle },
                         ControlJsonOptions));
         }
         catch (Exception ex) when (ex is JsonException or EncoderFallbackException)
@@ -1269,7 +1267,7 @@ public class UdpReceiver : IFrameSource, IDisposable
             return false;
         }
         // The packet must fit within 1280 bytes.
-        if (packet.Length > 1280)
+        if (packet.Length > AppConfig.Network.MaxControlJsonBytes)
         {
             Log.Network.Error($"json_build_fail msg=load_video reason=too_long size_b={packet.Length}");
             return false;
@@ -1319,7 +1317,7 @@ public class UdpReceiver : IFrameSource, IDisposable
             Log.Network.Error($"json_build_fail msg=video_bpm {LogErrorFields.Fields(ex)}");
             return false;
         }
-        if (packet.Length > 1280)
+        if (packet.Length > AppConfig.Network.MaxControlJsonBytes)
         {
             Log.Network.Error($"json_build_fail msg=video_bpm reason=too_long size_b={packet.Length}");
             return false;
@@ -1584,7 +1582,7 @@ public class UdpReceiver : IFrameSource, IDisposable
             var datagram = Build();
             var data = Encoding.UTF8.GetBytes(datagram);
             // Trim the longer text field one text element at a time until the datagram fits.
-            while (data.Length > 1280 && (title.Length > 0 || artist.Length > 0))
+            while (data.Length > AppConfig.Network.MaxControlJsonBytes && (title.Length > 0 || artist.Length > 0))
             {
                 // Ties go to the artist, so the title is trimmed only while it is strictly longer
                 // in encoded bytes.
@@ -1633,7 +1631,7 @@ public class UdpReceiver : IFrameSource, IDisposable
         // Elements are removed from the end until the byte budget fits, so a multi-byte grapheme
         // is never split. For example, 64 four-byte emoji (256 bytes) come down to 48 elements
         // (192 bytes).
-        while (elements.Count > 0 && budget > 192)
+        while (elements.Count > 0 && budget > AppConfig.Network.DeckStateTextMaxBytes)
         {
             budget -= Encoding.UTF8.GetByteCount(elements[^1]);
             elements.RemoveAt(elements.Count - 1);
@@ -1832,9 +1830,7 @@ public class UdpReceiver : IFrameSource, IDisposable
             return;
         foreach (var stream in changedStreams)
         {
-            byte changedStreamId = stream.Stream;
-            long silenceMilliseconds = stream.DurationMilliseconds;
-            Log.Video.Error($"video_silence stream={changedStreamId} silence_ms={silenceMilliseconds}");
+            Log.Video.Error($"video_silence stream={stream.Stream} silence_ms={stream.DurationMilliseconds}");
         }
         InvokeGuarded("video_silence", () => OnVideoSilenceChanged?.Invoke(attempt.Epoch));
     }
@@ -2328,7 +2324,7 @@ public class UdpReceiver : IFrameSource, IDisposable
         }
         // The version field is absent for legacy peers.
         VersionCompatibility compat = peerPV == null ? VersionCompatibility.Legacy
-            : peerPV.Value == 3
+            : peerPV.Value == AppConfig.Versioning.ProtocolVersion
                 ? VersionCompatibility.Match
                 : VersionCompatibility.Mismatch;
         bool wasBlocked = attempt.IsVideoBlockedByVersion;
@@ -2354,7 +2350,7 @@ public class UdpReceiver : IFrameSource, IDisposable
                 break;
             case VersionCompatibility.Mismatch:
                 Log.Session.Error(
-                    $"version_mismatch local=3 peer={info.ProtocolVersion} " +
+                    $"version_mismatch local={AppConfig.Versioning.ProtocolVersion} peer={info.ProtocolVersion} " +
                     $"peer_app={Log.Sanitize(info.AppVersion)} features={features} gen={epoch}");
                 break;
             default:
@@ -2480,11 +2476,11 @@ public class UdpReceiver : IFrameSource, IDisposable
             _ = LogThrottle.Gate($"frag_drop_inactive_{header.StreamId}", 300);
             return;
         }
-        int payloadLength = data.Length - 15;
+        int payloadLength = data.Length - StreamPacketHeader.HeaderSize;
         // The header takes the first 15 bytes, so 1265 is the largest payload that keeps a whole
         // packet within 1280 bytes. For example, a 1280-byte datagram carries 1265 payload bytes,
         // and a 1281-byte one is rejected here.
-        if (payloadLength > 1265)
+        if (payloadLength > AppConfig.Network.MaxFragmentPayloadBytes)
         {
             if (LogThrottle.Gate($"frag_invalid_payload_{header.StreamId}", 120) is { } occurrences)
                 Log.Video.Error($"frag_invalid reason=payload_too_large stream={header.StreamId} seq={header.Sequence} " +
@@ -2492,7 +2488,7 @@ public class UdpReceiver : IFrameSource, IDisposable
             return;
         }
 
-        var payload = data.AsSpan(15, payloadLength);
+        var payload = data.AsSpan(StreamPacketHeader.HeaderSize, payloadLength);
         // A fragment is well framed when its index lies below a nonzero total. A single-fragment
         // unit must also be index 0 with its NAL length equal to the payload length.
         bool fragmentFramingValid = header.TotalFragments != 0
@@ -2694,7 +2690,7 @@ public class UdpReceiver : IFrameSource, IDisposable
 
         public readonly ReassemblyBuffer Reassembly = new();
         public readonly FragmentSequenceWindow SeqWindow = new();
-        public readonly VideoLiveness Liveness = new(3.0, 1.0);
+        public readonly VideoLiveness Liveness = new(AppConfig.Network.VideoSilenceThresholdSeconds, AppConfig.Network.StreamStopGraceSeconds);
         public readonly long[] StatFrames = new long[3];
         public readonly long[] StatDropped = new long[3];
         public readonly long[] StatDroppedQueue = new long[3];
