@@ -5,7 +5,7 @@ using StreamMixDisplay.Utilities;
 
 namespace StreamMixDisplay.Services.RemoteSource;
 
-/// <summary>Result of <see cref="LocalBpmCache.TaskAsync"/> (same-device path).</summary>
+/// <summary>Result of <see cref="LocalBpmCache.QueueAsync"/> (same-device path).</summary>
 internal readonly record struct BpmOutcome(bool IsDone, int? Bpm)
 {
     /// <summary>
@@ -74,7 +74,7 @@ internal sealed class LocalBpmCache
     private (string Id, int Serial)? _pendingAbandon;
 
     /// <summary>Memoized local result now, or queue the file and wait up to <paramref name="seconds"/>.</summary>
-    public Task<BpmOutcome> TaskAsync(LocalVideoEntry entry, double seconds,
+    public Task<BpmOutcome> QueueAsync(LocalVideoEntry entry, double seconds,
         CancellationToken ct = default)
     {
         lock (_lock)

@@ -189,7 +189,7 @@ internal sealed class ReceiverApiService
             {
                 var entry = await _library.LookupAsync(id, ct).ConfigureAwait(false);
                 if (entry is null) return Error(404, "not_found");
-                outcome = _bpm.TaskAsync(entry, wait, ct);
+                outcome = _bpm.QueueAsync(entry, wait, ct);
             }
         }
         var result = await outcome.ConfigureAwait(false);

@@ -18,8 +18,8 @@ public sealed class LocalBpmCacheTests : IDisposable
         var entry = new LocalVideoEntry("file-000000000000000000000001", path, LocalVideoLibrary.SnapshotWithAttributes(path)!);
         var cache = new LocalBpmCache();
 
-        var first = await cache.TaskAsync(entry, 30);
-        var again = cache.TaskAsync(entry, 30);
+        var first = await cache.QueueAsync(entry, 30);
+        var again = cache.QueueAsync(entry, 30);
 
         Assert.Equal(BpmOutcome.Done(null), first);
         Assert.True(again.IsCompleted);
