@@ -308,7 +308,7 @@ internal sealed class LocalBpmCache
         // Watchdog for a run the decoder never escapes: after 120 s the attempt is abandoned so
         // the stuck file stops pinning the lane.
         _ = Task.Delay(TimeSpan.FromSeconds(120))
-            .ContinueWith(_ => AbandonIfStalledLocked(nextId, serial), TaskScheduler.Default);
+            .ContinueWith(_ => AbandonIfStalled(nextId, serial), TaskScheduler.Default);
     }
 
     private void Finish(string id, int? bpm, int serial, AnalysisEnd outcome)
@@ -369,7 +369,7 @@ internal sealed class LocalBpmCache
         }
     }
 
-    private void AbandonIfStalledLocked(string id, int serial)
+    private void AbandonIfStalled(string id, int serial)
     {
         lock (_lock)
             AbandonIfStalledCore(id, serial);
