@@ -46,7 +46,7 @@ internal sealed class LocalVideoLibrary
 
     // Thumbnails live in one directory, so the count has to be bounded or a long-running process
     // accumulates files without limit.
-    private const int MaxThumbnails = 200;
+    private const int ThumbnailPurgeEvery = 200;
     /// <summary>
     /// This counter is read and written only under _lock.
     /// </summary>
@@ -336,7 +336,7 @@ internal sealed class LocalVideoLibrary
         int made;
         lock (_lock)
             made = ++_thumbnailsMadeSincePurge;
-        if (made >= MaxThumbnails)
+        if (made >= ThumbnailPurgeEvery)
         {
             lock (_lock)
                 _thumbnailsMadeSincePurge = 0;
