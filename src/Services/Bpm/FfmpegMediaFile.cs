@@ -182,7 +182,7 @@ internal sealed unsafe partial class FfmpegMediaFile : IDisposable {
 
             // A target at or past the end of the file falls back to the first frame rather than
             // seeking to nothing.
-            if (DurationSeconds is {} d2 && d2 <= atSeconds) atSeconds = 0;
+            if (DurationSeconds is {} duration && duration <= atSeconds) atSeconds = 0;
             if (atSeconds > 0) {
                 // Backward: to a keyframe at or before the target, then decode forward from there.
                 var time = (long)(atSeconds * stream->time_base.den / Math.Max(1, stream->time_base.num));
