@@ -290,13 +290,13 @@ internal sealed class LocalVideoBroadcaster : IDisposable
         {
             // Muxed sources are fetched whole, so they must have a known length between 1 byte and
             // 256 MiB. Anything else skips analysis but still completes the slot's BPM state.
-            if (prepared.AnalysisLength is not { } la || la <= 0 || la > 256L * 1024 * 1024)
+            if (prepared.AnalysisLength is not { } analysisLength || analysisLength <= 0 || analysisLength > 256L * 1024 * 1024)
             {
                 Log.Bpm.Notice($"remote_bpm_skip target={wire} reason=muxed_too_large size_b={prepared.AnalysisLength ?? -1}");
                 DeliverBpm(target, null, generation, request, servedUrl, "送信しました / この動画は BPM を自動解析できません（iPad 側で手動設定可）");
                 return;
             }
-            bytes = la;
+            bytes = analysisLength;
         }
         // The analysis fetch goes through this PC's own HTTP server over loopback, using the
         // analysis token and not the entry URL sent to the tablet.
