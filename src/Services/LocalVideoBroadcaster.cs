@@ -176,7 +176,7 @@ internal sealed class LocalVideoBroadcaster : IDisposable
                 // Only the first send of a loop is marked as new; every later pass, including one
                 // after a failed send, goes out as a repeat.
                 isRepeat = true;
-                await Task.Delay(TimeSpan.FromSeconds(10), ct).ConfigureAwait(false);
+                await Task.Delay(TimeSpan.FromSeconds(AppConfig.Relay.SourceEndpointRefreshIntervalSeconds), ct).ConfigureAwait(false);
             }
         }
         catch (OperationCanceledException) { }
@@ -284,13 +284,13 @@ internal sealed class LocalVideoBroadcaster : IDisposable
         long bytes;
         if (prepared.AnalysisIsAudioOnly)
         {
-            bytes = 2L * 1024 * 1024;
+            bytes = AppConfig.BpmAnalysis.RemoteAudioPrefixBytes;
         }
         else
         {
             // Muxed sources are fetched whole, so they must have a known length between 1 byte and
             // 256 MiB. Anything else skips analysis but still completes the slot's BPM state.
-            if (prepared.AnalysisLength is not { } analysisLength || analysisLength <= 0 || analysisLength > 256L * 1024 * 1024)
+            if (prepared.AnalysisLength is not { } analysisLength || analysisLength <= 0 || analysisLength > AppConfig.BpmAnalysis.RemoteMuxedMaxBytes)
             {
                 Log.Bpm.Notice($"remote_bpm_skip target={wire} reason=muxed_too_large size_b={prepared.AnalysisLength ?? -1}");
                 DeliverBpm(target, null, generation, request, servedUrl, "送信しました / この動画は BPM を自動解析できません（iPad 側で手動設定可）");
@@ -550,13 +550,13 @@ internal sealed class LocalVideoBroadcaster : IDisposable
 
     private async Task AckTimeoutAsync(Slot slot, string url, string target, CancellationToken ct)
     {
-        try { await Task.Delay(TimeSpan.FromSeconds(30), ct).ConfigureAwait(false); }
+        try { await Task.Delay(TimeSpan.FromSeconds(AppConfig.Network.LoadVideoAckTimeoutSeconds), ct).ConfigureAwait(false); }
         catch (OperationCanceledException) { return; }
         _post(() =>
         {
             // ready/failed/replaced/再送信済みへ遷移済みなら触らない
             if (_disposed || slot.ServedUrl != url || slot.Playback != PlaybackState.Awaiting) return;
-            Log.LocalVideo.Notice($"load_video_ack_timeout target={target} after_s={30}");
+            Log.LocalVideo.Notice($"load_video_ack_timeout target={target} after_s={AppConfig.Network.LoadVideoAckTimeoutSeconds}");
             slot.Playback = PlaybackState.NoResponse;
             Changed?.Invoke();
         });
