@@ -19,7 +19,7 @@ internal sealed class LocalBpmDetectionService {
         try {
             Log.Bpm.Notice($"bpm_detect_start file={name}");
             var samples = ExtractPcm(filePath, name, ct);
-            var analysis = _analyzer.Analyze(samples, 44100f);
+            var analysis = _analyzer.Analyze(samples, AppConfig.BpmAnalysis.AnalysisSampleRate);
             var duration = Stopwatch.GetElapsedTime(sw);
             var durationMs = (long)duration.TotalMilliseconds;
             Log.Bpm.Notice($"bpm_detect_complete bpm={analysis.Bpm} confidence={analysis.Confidence:F2} dur_ms={durationMs}");
@@ -50,7 +50,7 @@ internal sealed class LocalBpmDetectionService {
     private static float[] ExtractPcm(string filePath, string name, CancellationToken ct) {
         using var media = FfmpegMediaFile.Open(filePath);
         // At most 60 seconds of audio are read, at a 44100 Hz sample rate.
-        var pcm = media.ReadMonoPcm(60.0, 44100, ct);
+        var pcm = media.ReadMonoPcm(AppConfig.BpmAnalysis.AnalysisDurationSeconds, AppConfig.BpmAnalysis.AnalysisSampleRate, ct);
         // A null result means the file has no audio stream; an empty array means the stream
         // produced no samples.
         if (pcm is null) { Log.Bpm.Error($"bpm_extract_fail reason=no_audio_track file={name}"); throw new BpmAnalyzerException(BpmAnalyzerError.InsufficientData); }
