@@ -69,7 +69,7 @@ internal static class MP4SidxIndex
         if (firstOffset >= checked((ulong)int.MaxValue)) throw new MP4SidxException(MP4SidxErrorKind.MalformedAtom);
         ushort count = ReadUInt16(b, p + q + 2);
         int tablePos = p + q + 4;
-        if (count == 0 || count > 8192) throw new MP4SidxException(MP4SidxErrorKind.MalformedAtom);
+        if (count == 0 || count > AppConfig.Relay.SidxMaxReferenceCount) throw new MP4SidxException(MP4SidxErrorKind.MalformedAtom);
         // Each reference entry is 12 bytes: size word, duration, then SAP fields, which are not
         // read.
         if (tablePos + (long)count * 12 > b.Length) throw new MP4SidxException(MP4SidxErrorKind.Truncated);
