@@ -18,8 +18,8 @@ internal sealed class MetadataJobs
         new(true, 2000, v => v is not null);
     private readonly JobCoalescer<double?> _durations =
         new(true, 2000, v => v.HasValue);
-    private readonly ConcurrencyGate _thumbnailGlobal = new(8);
-    private readonly ConcurrencyGate _durationGlobal = new(8);
+    private readonly ConcurrencyGate _thumbnailGlobal = new(AppConfig.ReceiverApi.LocalMetadataGlobalConcurrency);
+    private readonly ConcurrencyGate _durationGlobal = new(AppConfig.ReceiverApi.LocalMetadataGlobalConcurrency);
 
     public MetadataJobs(int limit)
     {
