@@ -32,17 +32,17 @@ internal sealed class LocalVideoLibrary
     // the counter, which is bumped under _lock.
     private readonly object _thumbnailPurgeLock = new();
 
-    private readonly MetadataJobs _jobs = new(4);
+    private readonly MetadataJobs _jobs = new(AppConfig.ReceiverApi.LocalMetadataConcurrency);
     /// <summary>
     /// Scans are coalesced per folder, so concurrent searches of one folder share a single walk.
     /// </summary>
     private readonly JobCoalescer<List<LocalVideoEntry>> _scans = new(cancelsWhenUnwaited: true, keptLimit: 1);
     private readonly JobCoalescer<LocalVideoEntry> _probes = new(cancelsWhenUnwaited: true, keptLimit: 1);
     private readonly JobCoalescer<bool> _checks = new(cancelsWhenUnwaited: true, keptLimit: 1);
-    private readonly FolderGates _probeGates = new(2);
-    private readonly FolderGates _scanGates = new(1);
-    private readonly ConcurrencyGate _scanGlobal = new(4);
-    private readonly ConcurrencyGate _probeGlobal = new(8);
+    private readonly FolderGates _probeGates = new(AppConfig.ReceiverApi.LocalProbeConcurrency);
+    private readonly FolderGates _scanGates = new(AppConfig.ReceiverApi.LocalScanConcurrencyPerVolume);
+    private readonly ConcurrencyGate _scanGlobal = new(AppConfig.ReceiverApi.LocalScanGlobalConcurrency);
+    private readonly ConcurrencyGate _probeGlobal = new(AppConfig.ReceiverApi.LocalProbeGlobalConcurrency);
 
     // Thumbnails live in one directory, so the count has to be bounded or a long-running process
     // accumulates files without limit.
@@ -402,13 +402,13 @@ internal sealed class LocalVideoLibrary
             // Files are sorted newest first, so an index below 2000 means one of the 2000 most
             // recently touched files.
             var files = new DirectoryInfo(directory).EnumerateFiles().OrderByDescending(f => f.LastWriteTimeUtc).ToList();
-            var cutoff = DateTime.UtcNow.AddDays(-30);
+            var cutoff = DateTime.UtcNow.AddDays(-AppConfig.ReceiverApi.LocalThumbnailMaxAgeDays);
             var removed = 0;
             for (var i = 0; i < files.Count; i++)
             {
                 // A file is deleted if it is 31 days old, even at index 5, and any file at index
                 // 2000 or beyond is deleted whatever its age.
-                if (i < 2000 && files[i].LastWriteTimeUtc >= cutoff)
+                if (i < AppConfig.ReceiverApi.LocalThumbnailMaxCount && files[i].LastWriteTimeUtc >= cutoff)
                     continue;
                 try { files[i].Delete(); removed++; }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
@@ -442,7 +442,7 @@ internal sealed class LocalVideoLibrary
 
         var entries = new List<LocalVideoEntry>();
         var newKnown = new Dictionary<string, KnownFile>(StringComparer.Ordinal);
-        var deadline = DateTime.UtcNow.AddSeconds(10);
+        var deadline = DateTime.UtcNow.AddSeconds(AppConfig.ReceiverApi.LocalSearchScanSeconds);
         var options = new EnumerationOptions
         {
             RecurseSubdirectories = true,
