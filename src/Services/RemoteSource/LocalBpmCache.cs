@@ -156,7 +156,7 @@ internal sealed class LocalBpmCache
         _seenOrder.Remove(entry.Id);
         _seenOrder.Add(entry.Id);
         // Never drop an id that is running or queued.
-        while (_seenOrder.Count > 64)
+        while (_seenOrder.Count > AppConfig.ReceiverApi.LocalBpmRememberedIds)
         {
             // The first id that is neither running nor queued is evicted, which may not be the
             // oldest; if every id is busy the list stays over the cap.
@@ -175,7 +175,7 @@ internal sealed class LocalBpmCache
         _resultsOrder.Remove(id);
         _resultsOrder.Add(id);
         // With 2001 entries, the single least recently stored id is dropped.
-        while (_resultsOrder.Count > 2000)
+        while (_resultsOrder.Count > AppConfig.ReceiverApi.LocalBpmResultLimit)
         {
             _results.Remove(_resultsOrder[0]);
             _resultsOrder.RemoveAt(0);
@@ -307,7 +307,7 @@ internal sealed class LocalBpmCache
         }, TaskScheduler.Default);
         // Watchdog for a run the decoder never escapes: after 120 s the attempt is abandoned so
         // the stuck file stops pinning the lane.
-        _ = Task.Delay(TimeSpan.FromSeconds(120))
+        _ = Task.Delay(TimeSpan.FromSeconds(AppConfig.ReceiverApi.LocalBpmAnalysisTimeoutSeconds))
             .ContinueWith(_ => AbandonIfStalled(nextId, serial), TaskScheduler.Default);
     }
 
@@ -382,7 +382,7 @@ internal sealed class LocalBpmCache
             return;
         // An earlier abandoned body is still running: hold this abandon until that body's Finish
         // takes it over, so no more than one stranded decoder runs beside the live one.
-        if (_abandonedInFlight >= 1)
+        if (_abandonedInFlight >= AppConfig.ReceiverApi.LocalBpmMaxAbandoned)
         {
             Log.Source.Notice(
                 $"local_bpm_hold reason=abandoned_in_flight count={_abandonedInFlight}");
