@@ -8,7 +8,7 @@ namespace StreamMixDisplay.Services.RemoteSource;
 internal static class RelayCacheSettings
 {
     private static int _enabled = 1;
-    private static int _limitGB = 20;
+    private static int _limitGB = AppConfig.Relay.CacheDefaultLimitGB;
 
     public static bool Enabled => Volatile.Read(ref _enabled) != 0;
 
@@ -24,7 +24,7 @@ internal static class RelayCacheSettings
     /// Zero maps to the default 20 GB rather than the 5 GB floor; anything else is forced into
     /// 5-100, e.g. 3 becomes 5 and 250 becomes 100.
     /// </summary>
-    public static int ClampGB(int gb) => gb == 0 ? 20 : Math.Clamp(gb, 5, 100);
+    public static int ClampGB(int gb) => gb == 0 ? AppConfig.Relay.CacheDefaultLimitGB : Math.Clamp(gb, AppConfig.Relay.CacheLimitMinGB, AppConfig.Relay.CacheLimitMaxGB);
 
     public static void Apply(bool enabled, int limitGB)
     {
