@@ -321,7 +321,7 @@ internal sealed partial class InvidiousInstanceManager : IDisposable
                     {
                         // Seconds left in the 30s cooldown; a check 12s ago gives 18 and the call
                         // returns without probing.
-                        var remaining = 30 - (DateTime.UtcNow - last).TotalSeconds;
+                        var remaining = AppConfig.Api.InvidiousHealthCheckCooldownSeconds - (DateTime.UtcNow - last).TotalSeconds;
                         if (remaining > 0) { Log.Source.Notice($"health_check_skip reason=cooldown remaining_s={(int)remaining}"); return; }
                     }
                     // Publishing the task under the lock makes concurrent callers join it rather
@@ -386,7 +386,7 @@ internal sealed partial class InvidiousInstanceManager : IDisposable
     internal async Task<bool> CheckInstanceAsync(string host)
     {
         if (!Uri.TryCreate(ApiScheme + "://" + host + "/api/v1/stats", UriKind.Absolute, out var uri)) return false;
-        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(3));
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(AppConfig.Api.InvidiousHealthCheckTimeoutSeconds));
         try
         {
             using var request = new HttpRequestMessage(HttpMethod.Get, uri);
