@@ -60,12 +60,12 @@ internal sealed class RemoteMediaRelay : IDisposable
     private bool _disposed;
 
     public RemoteMediaRelay(
-        long chunkSize = 2L * 1024 * 1024,
+        long chunkSize = AppConfig.Relay.ChunkSize,
         RelayNetwork? network = null,
         RelayDiskCache? cache = null,
         bool useCache = true,
         Func<bool>? cacheEnabled = null,
-        double prefetchBytesPerSecond = 1024.0 * 1024)
+        double prefetchBytesPerSecond = AppConfig.Relay.PrefetchBytesPerSecond)
     {
         ChunkSize = chunkSize;
         _ownsNetwork = network is null;
@@ -704,7 +704,7 @@ internal sealed class RemoteMediaRelay : IDisposable
                     // Tokens are tried in ordinal order. A token with three consecutive failures
                     // is skipped, and the media finishes with "errors" once every token has
                     // failed.
-                    if (tokens.FirstOrDefault(t => tokenFailures.GetValueOrDefault(t) < 3) is not { } next)
+                    if (tokens.FirstOrDefault(t => tokenFailures.GetValueOrDefault(t) < AppConfig.Relay.PrefetchMaxFailures) is not { } next)
                     {
                         FinishPrefetchLocked(media, "errors");
                         continue;
@@ -715,7 +715,7 @@ internal sealed class RemoteMediaRelay : IDisposable
                 }
                 if (busy)
                 {
-                    await Task.Delay(TimeSpan.FromSeconds(0.5), ct).ConfigureAwait(false);
+                    await Task.Delay(TimeSpan.FromSeconds(AppConfig.Relay.PrefetchIdleWaitSeconds), ct).ConfigureAwait(false);
                     continue;
                 }
                 var decision = await Task.Run(() => cache.PrefetchDecisionFor(media, cursor), CancellationToken.None)
