@@ -20,8 +20,7 @@ internal sealed class LocalBpmDetectionService {
             Log.Bpm.Notice($"bpm_detect_start file={name}");
             var samples = ExtractPcm(filePath, name, ct);
             var analysis = _analyzer.Analyze(samples, AppConfig.BpmAnalysis.AnalysisSampleRate);
-            var duration = Stopwatch.GetElapsedTime(sw);
-            var durationMs = (long)duration.TotalMilliseconds;
+            var durationMs = (long)Stopwatch.GetElapsedTime(sw).TotalMilliseconds;
             Log.Bpm.Notice($"bpm_detect_complete bpm={analysis.Bpm} confidence={analysis.Confidence:F2} dur_ms={durationMs}");
             return (new BpmDetectionResult(analysis.Bpm, BpmSource.AudioAnalysis, analysis.Confidence), false);
         } catch (OperationCanceledException) {
@@ -29,8 +28,7 @@ internal sealed class LocalBpmDetectionService {
             // failure.
             return (new BpmDetectionResult(null, BpmSource.Failed, 0), false);
         } catch (Exception exception) when (exception is not OutOfMemoryException) {
-            var duration = Stopwatch.GetElapsedTime(sw);
-            var durationMs = (long)duration.TotalMilliseconds;
+            var durationMs = (long)Stopwatch.GetElapsedTime(sw).TotalMilliseconds;
             if (exception is BpmAnalyzerException analyzer)
                 Log.Bpm.Error($"bpm_detect_fail reason={analyzer.LogReason} file={name} dur_ms={durationMs}");
             else Log.Bpm.Error($"bpm_detect_fail {LogErrorFields.Fields(exception)} file={name} dur_ms={durationMs}");
