@@ -71,8 +71,7 @@ internal sealed partial class InvidiousInstanceManager : IDisposable
     {
         lock (_gate)
         {
-            var eff = EffectiveInstancesLocked();
-            return (string.Join(',', eff.Select(i => i.Host + ":" + i.Proxy.ToWire())), _defaultFallbackEnabled);
+            return (string.Join(',', EffectiveInstancesLocked().Select(i => i.Host + ":" + i.Proxy.ToWire())), _defaultFallbackEnabled);
         }
     }
 
