@@ -364,7 +364,7 @@ internal sealed class LocalVideoLibrary
         stream.Seek(0);
         var bytes = new byte[stream.Size];
         using var reader = new DataReader(stream.GetInputStreamAt(0));
-        var _ = await reader.LoadAsync((uint)bytes.Length);
+        await reader.LoadAsync((uint)bytes.Length);
         reader.ReadBytes(bytes);
         return bytes;
     }
