@@ -103,7 +103,6 @@ internal sealed class RemoteMediaRelay : IDisposable
         lock (_gate)
         {
             _entries[token] = new Entry(media, length) { Cache = cache, CacheEligible = cacheEligible };
-            _ = _entries.Count;
         }
         // As in the install path, the registration is released when the token was unregistered
         // while Open ran outside the gate.
