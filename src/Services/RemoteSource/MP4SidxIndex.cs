@@ -66,7 +66,7 @@ internal static class MP4SidxIndex
         ulong firstOffset = version == 0 ? ReadUInt32(b, p + 16) : ReadUInt64(b, p + 20);
         // Caps first_offset so the absolute start of the references stays within a plausible
         // range.
-        if (firstOffset >= checked((ulong)int.MaxValue)) throw new MP4SidxException(MP4SidxErrorKind.MalformedAtom);
+        if (firstOffset >= int.MaxValue) throw new MP4SidxException(MP4SidxErrorKind.MalformedAtom);
         ushort count = ReadUInt16(b, p + q + 2);
         int tablePos = p + q + 4;
         if (count == 0 || count > AppConfig.Relay.SidxMaxReferenceCount) throw new MP4SidxException(MP4SidxErrorKind.MalformedAtom);
@@ -76,7 +76,7 @@ internal static class MP4SidxIndex
         long refOffset;
         // References start right after the whole sidx atom; for example, atom at 1000 of size 52
         // with first_offset 0 gives 1052.
-        try { refOffset = checked(atomOffset + (long)atomSize + (long)firstOffset); }
+        try { refOffset = checked(atomOffset + atomSize + (long)firstOffset); }
         catch (OverflowException) { throw new MP4SidxException(MP4SidxErrorKind.MalformedAtom); }
 
         var result = new List<MP4Segment>(count);
