@@ -19,9 +19,8 @@ internal sealed class LocalBpmDetectionService {
         try {
             Log.Bpm.Notice($"bpm_detect_start file={name}");
             var samples = ExtractPcm(filePath, name, ct);
-            var analysis = _analyzer.Analyze(samples, 44100f);
-            var duration = Stopwatch.GetElapsedTime(sw);
-            var durationMs = (long)duration.TotalMilliseconds;
+            var analysis = _analyzer.Analyze(samples, AppConfig.BpmAnalysis.AnalysisSampleRate);
+            var durationMs = (long)Stopwatch.GetElapsedTime(sw).TotalMilliseconds;
             Log.Bpm.Notice($"bpm_detect_complete bpm={analysis.Bpm} confidence={analysis.Confidence:F2} dur_ms={durationMs}");
             return (new BpmDetectionResult(analysis.Bpm, BpmSource.AudioAnalysis, analysis.Confidence), false);
         } catch (OperationCanceledException) {
@@ -29,8 +28,7 @@ internal sealed class LocalBpmDetectionService {
             // failure.
             return (new BpmDetectionResult(null, BpmSource.Failed, 0), false);
         } catch (Exception exception) when (exception is not OutOfMemoryException) {
-            var duration = Stopwatch.GetElapsedTime(sw);
-            var durationMs = (long)duration.TotalMilliseconds;
+            var durationMs = (long)Stopwatch.GetElapsedTime(sw).TotalMilliseconds;
             if (exception is BpmAnalyzerException analyzer)
                 Log.Bpm.Error($"bpm_detect_fail reason={analyzer.LogReason} file={name} dur_ms={durationMs}");
             else Log.Bpm.Error($"bpm_detect_fail {LogErrorFields.Fields(exception)} file={name} dur_ms={durationMs}");
@@ -50,7 +48,7 @@ internal sealed class LocalBpmDetectionService {
     private static float[] ExtractPcm(string filePath, string name, CancellationToken ct) {
         using var media = FfmpegMediaFile.Open(filePath);
         // At most 60 seconds of audio are read, at a 44100 Hz sample rate.
-        var pcm = media.ReadMonoPcm(60.0, 44100, ct);
+        var pcm = media.ReadMonoPcm(AppConfig.BpmAnalysis.AnalysisDurationSeconds, AppConfig.BpmAnalysis.AnalysisSampleRate, ct);
         // A null result means the file has no audio stream; an empty array means the stream
         // produced no samples.
         if (pcm is null) { Log.Bpm.Error($"bpm_extract_fail reason=no_audio_track file={name}"); throw new BpmAnalyzerException(BpmAnalyzerError.InsufficientData); }

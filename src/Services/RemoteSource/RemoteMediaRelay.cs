@@ -60,12 +60,12 @@ internal sealed class RemoteMediaRelay : IDisposable
     private bool _disposed;
 
     public RemoteMediaRelay(
-        long chunkSize = 2L * 1024 * 1024,
+        long chunkSize = AppConfig.Relay.ChunkSize,
         RelayNetwork? network = null,
         RelayDiskCache? cache = null,
         bool useCache = true,
         Func<bool>? cacheEnabled = null,
-        double prefetchBytesPerSecond = 1024.0 * 1024)
+        double prefetchBytesPerSecond = AppConfig.Relay.PrefetchBytesPerSecond)
     {
         ChunkSize = chunkSize;
         _ownsNetwork = network is null;
@@ -103,7 +103,6 @@ internal sealed class RemoteMediaRelay : IDisposable
         lock (_gate)
         {
             _entries[token] = new Entry(media, length) { Cache = cache, CacheEligible = cacheEligible };
-            _ = _entries.Count;
         }
         // As in the install path, the registration is released when the token was unregistered
         // while Open ran outside the gate.
@@ -704,7 +703,7 @@ internal sealed class RemoteMediaRelay : IDisposable
                     // Tokens are tried in ordinal order. A token with three consecutive failures
                     // is skipped, and the media finishes with "errors" once every token has
                     // failed.
-                    if (tokens.FirstOrDefault(t => tokenFailures.GetValueOrDefault(t) < 3) is not { } next)
+                    if (tokens.FirstOrDefault(t => tokenFailures.GetValueOrDefault(t) < AppConfig.Relay.PrefetchMaxFailures) is not { } next)
                     {
                         FinishPrefetchLocked(media, "errors");
                         continue;
@@ -715,7 +714,7 @@ internal sealed class RemoteMediaRelay : IDisposable
                 }
                 if (busy)
                 {
-                    await Task.Delay(TimeSpan.FromSeconds(0.5), ct).ConfigureAwait(false);
+                    await Task.Delay(TimeSpan.FromSeconds(AppConfig.Relay.PrefetchIdleWaitSeconds), ct).ConfigureAwait(false);
                     continue;
                 }
                 var decision = await Task.Run(() => cache.PrefetchDecisionFor(media, cursor), CancellationToken.None)
