@@ -222,7 +222,7 @@ public sealed partial class MainWindow : Window
   }
 
   /// <summary>送信端バージョンが受信端より新しい場合の警告バー（唯一の版数警告表示。HUD には表示しない）。
-  /// 表示は通知のみ — 停止・遮断・状態変更は行わない（docs/C32）。HUD の出演数/映像デフォルト等のバー表示とも相互に独立。</summary>
+  /// 表示は通知のみ — 停止・遮断・状態変更は行わない。HUD の出演数/映像デフォルト等のバー表示とも相互に独立。</summary>
   private void UpdateVersionWarningUI()
   {
     var show = _viewModel.HasVersionWarning;
@@ -277,7 +277,7 @@ public sealed partial class MainWindow : Window
 
     var dotColor = state switch
     {
-      ConnectionState.Connected => _viewModel.IsLinkDegraded ? Color.FromArgb(0xFF, 0xFF, 0x95, 0x00)   // リンク品質 Degraded（docs/C36）
+      ConnectionState.Connected => _viewModel.IsLinkDegraded ? Color.FromArgb(0xFF, 0xFF, 0x95, 0x00)   // リンク品質 Degraded
         : (_viewModel.IsPeerVideoSilent ? StatusWarningColor : Color.FromArgb(0xFF, 0x34, 0xC7, 0x59)),
       ConnectionState.Searching => Color.FromArgb(0xFF, 0xFF, 0x95, 0x00),
       ConnectionState.Connecting => Color.FromArgb(0xFF, 0x00, 0x7A, 0xFF),
@@ -451,10 +451,10 @@ public sealed partial class MainWindow : Window
   public PreviewPanel PreviewA => PreviewPanelA;
   public PreviewPanel PreviewB => PreviewPanelB;
 
-  /// <summary>proxy 開始（切替なし受理）直後の真っ黒な旧フレーム対策（docs/C20）: 新セッションの
+  /// <summary>proxy 開始（切替なし受理）直後の真っ黒な旧フレーム対策: 新セッションの
   /// 先頭フレーム/出力到達（minEpoch 以上の generation）まで対応プレビューをプレースホルダーで覆う。
   /// hideSameEpoch（Main 入力経路起因の移行）では実行時刻由来の epoch（RuntimeSenderState.BeginTransition）と
-  /// 直接比較する（docs/C34 P3-1 — 個別ソース差し替えに依存しない）。</summary>
+  /// 直接比較する（個別ソース差し替えに依存しない）。</summary>
   public void ShowPreviewPlaceholders(ulong minLiveEpoch, bool hideSameEpoch = false)
   {
     // All three panels are covered, whether or not they are visible, so the hidden layout also
