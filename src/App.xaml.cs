@@ -1134,7 +1134,7 @@ public partial class App : Application
         bool peerEphemeral = AppConfig.Network.PeerIdIsEphemeral;
         Log.Network.Notice($"config_snapshot snapshot_rev={rev} auto_discover={autoDiscover} "
             + $"manual_ip_set={!string.IsNullOrWhiteSpace(manualIp)} manual_port={settings?.ManualPort ?? 0} "
-            + $"gpu_index={settings?.GpuIndex ?? 0} pv={3} "
+            + $"gpu_index={settings?.GpuIndex ?? 0} pv={AppConfig.Versioning.ProtocolVersion} "
             + $"features={string.Join(",", AppConfig.Versioning.SupportedFeatures)} "
             + $"app_version={Log.Sanitize(AppConfig.Versioning.AppVersion, 160)} "
             + $"peer={peer} peer_ephemeral={peerEphemeral} "
@@ -2574,7 +2574,7 @@ public partial class App : Application
                     _mainWindow?.ViewModel.ClearVersionWarning();
                     break;
                 case VersionCompatibility.Mismatch:
-                    _mainWindow?.ViewModel.SetVersionMismatch(3, info.ProtocolVersion, AppConfig.Versioning.AppVersion, info.AppVersion);
+                    _mainWindow?.ViewModel.SetVersionMismatch(AppConfig.Versioning.ProtocolVersion, info.ProtocolVersion, AppConfig.Versioning.AppVersion, info.AppVersion);
                     if (_versionMismatchNotifiedEpoch != epoch)
                     {
                         ShowVersionMismatchDialog(epoch, info);
@@ -2645,7 +2645,7 @@ public partial class App : Application
                     return;
                 }
 
-                int localProtocol = 3;
+                int localProtocol = AppConfig.Versioning.ProtocolVersion;
                 string localVersion = AppConfig.Versioning.AppVersion;
                 string peerVersion = string.IsNullOrEmpty(info.AppVersion) ? "不明" : info.AppVersion;
                 bool localIsOutdated = info.ProtocolVersion is int peerProtocol && localProtocol < peerProtocol;
