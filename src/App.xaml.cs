@@ -716,10 +716,9 @@ public partial class App : Application
                 {
                     // デコードスレッドがまだ使っているかもしれないため、破棄せず台帳へ
                     Log.Video.Error($"decoder_orphaned stream={p.StreamId} reason=worker_stuck action=gpu_device_lost");
-                    var decoderRef = decoder;
                     // It is disposed later by ReclaimOrphanedDecodersLocked, after the worker task
                     // completes.
-                    lock (_pipelineLock) RememberOrphanedDecoderLocked(decoderRef, worker?.WorkerTask);
+                    lock (_pipelineLock) RememberOrphanedDecoderLocked(decoder, worker?.WorkerTask);
                 }
                 p.FrameHandler = null;
             }
