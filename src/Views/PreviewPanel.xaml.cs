@@ -421,7 +421,7 @@ public sealed partial class PreviewPanel : UserControl, IPreviewSurface, IDispos
         }
 
         // Only DXGI_ERROR_DEVICE_REMOVED / DXGI_ERROR_DEVICE_RESET latch a device loss.
-        if (hr != unchecked((int)0x887a0005) && hr != unchecked((int)0x887a0007))
+        if (hr != D3D11DeviceManager.DxgiErrorDeviceRemoved && hr != D3D11DeviceManager.DxgiErrorDeviceReset)
             return;
 
         // Monotonic max: losses landing on distinct generations each fire once.
