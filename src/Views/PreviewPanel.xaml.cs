@@ -89,9 +89,7 @@ public sealed partial class PreviewPanel : UserControl, IPreviewSurface, IDispos
     {
         get
         {
-            long deviceGeneration;
-            int hr;
-            return TryGetGpuDeviceLost(out deviceGeneration, out hr);
+            return TryGetGpuDeviceLost(out _, out _);
         }
     }
 
