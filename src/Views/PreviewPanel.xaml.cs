@@ -500,9 +500,9 @@ public sealed partial class PreviewPanel : UserControl, IPreviewSurface, IDispos
         // later frames. The finally in the callback clears it.
         _swFrameInFlight = true;
         ulong epoch = frame.Epoch;
-        DispatcherQueue.TryEnqueue(OnSwSoftware);
+        DispatcherQueue.TryEnqueue(ShowSoftwareFrameOnUi);
 
-        async void OnSwSoftware()
+        async void ShowSoftwareFrameOnUi()
         {
             try
             {
