@@ -124,14 +124,14 @@ namespace StreamMixDisplay.ViewModels
                     // ignores it through its own type test, so a value is only range-checked when
                     // it would actually be stored. NaN and infinity fail float.IsFinite and are
                     // rejected.
-                    return arg is not OscArgument.FloatValue b || (float.IsFinite(b.Value) && b.Value >= 0f && b.Value <= 1000f);
+                    return arg is not OscArgument.FloatValue b || (float.IsFinite(b.Value) && b.Value >= AppConfig.Osc.BpmMin && b.Value <= AppConfig.Osc.BpmMax);
                 case "pitchMultiplier":
-                    return arg is not OscArgument.FloatValue p || (float.IsFinite(p.Value) && p.Value >= 0f && p.Value <= 4f);
+                    return arg is not OscArgument.FloatValue p || (float.IsFinite(p.Value) && p.Value >= AppConfig.Osc.PitchMultiplierMin && p.Value <= AppConfig.Osc.PitchMultiplierMax);
                 case "duration":
                     // The upper limit of 86400 is one day in seconds.
-                    return arg is not OscArgument.FloatValue d || (float.IsFinite(d.Value) && d.Value >= 0f && d.Value <= 86400f);
+                    return arg is not OscArgument.FloatValue d || (float.IsFinite(d.Value) && d.Value >= AppConfig.Osc.DurationMin && d.Value <= AppConfig.Osc.DurationMax);
                 case "rating":
-                    return arg is not OscArgument.Int32Value r || (r.Value >= 0 && r.Value <= 5);
+                    return arg is not OscArgument.Int32Value r || (r.Value >= AppConfig.Osc.RatingMin && r.Value <= AppConfig.Osc.RatingMax);
                 default:
                     return true;
             }
