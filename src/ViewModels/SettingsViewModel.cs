@@ -93,7 +93,7 @@ public partial class SettingsViewModel : ObservableObject
     private bool _relayCacheEnabled = true;
 
     [ObservableProperty]
-    private int _relayCacheLimitGB = 20;
+    private int _relayCacheLimitGB = AppConfig.Relay.CacheDefaultLimitGB;
 
     [ObservableProperty]
     private string _ipadSearchSource = "youtube";
@@ -152,7 +152,7 @@ public partial class SettingsViewModel : ObservableObject
         // These assignments run the change hooks above, so a reset re-applies the cache and search
         // settings at once.
         RelayCacheEnabled = true;
-        RelayCacheLimitGB = 20;
+        RelayCacheLimitGB = AppConfig.Relay.CacheDefaultLimitGB;
         IpadSearchSource = "youtube";
         IpadSearchFolder = string.Empty;
         SendToIPadTab = "youtube";

@@ -141,7 +141,7 @@ public sealed partial class SettingsDialog : ContentDialog
         // A cleared NumberBox reports NaN, which saves 20 GB; otherwise the value is rounded, e.g.
         // 7.5 becomes 8, then clamped.
         _viewModel.RelayCacheLimitGB = double.IsNaN(RelayCacheLimitBox.Value) ?
-            20 :
+            AppConfig.Relay.CacheDefaultLimitGB :
             RelayCacheSettings.ClampGB((int)Math.Round(RelayCacheLimitBox.Value));
         if (oldRelayCacheEnabled != _viewModel.RelayCacheEnabled)
             Log.App.Notice($"config_change key=relayCacheEnabled from={oldRelayCacheEnabled.ToString().ToLowerInvariant()} to={_viewModel.RelayCacheEnabled.ToString().ToLowerInvariant()}");
