@@ -386,7 +386,7 @@ public sealed partial class SettingsDialog : ContentDialog
             var path = destination.Path;
             // The export runs off the UI thread; the path is copied first so the lambda does not
             // touch the WinRT file object.
-            var result = await Task.Run(() => LogExporter.Export(path, 3, "recent3"));
+            var result = await Task.Run(() => LogExporter.Export(path, AppConfig.Logging.ExportRecentLaunches, "recent3"));
             // KB uses integer division, e.g. 1500 bytes shows as 1 KB.
             ShowExportStatus($"書き出しました（{result.EntryCount} 行 / {result.ByteCount / 1024} KB）");
         }
