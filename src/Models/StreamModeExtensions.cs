@@ -5,8 +5,8 @@ public static class StreamModeExtensions
     /// <summary>
     /// Ids 0 and 1–2 are disjoint, which keeps the two modes from overlapping.
     /// </summary>
-    private static readonly byte[] MixStreamIds = [0];
-    private static readonly byte[] RawStreamIds = [1, 2];
+    private static readonly byte[] MixStreamIds = [VideoStreamId.Mix];
+    private static readonly byte[] RawStreamIds = [VideoStreamId.RawA, VideoStreamId.RawB];
 
     /// <summary>
     /// Any mode other than Raw, including undefined values, is sent as "mix".
@@ -32,8 +32,8 @@ public static class StreamModeExtensions
     /// </summary>
     public static bool ContainsStreamId(this StreamMode mode, byte streamId) => mode switch
     {
-        StreamMode.Raw => streamId is 1 or 2,
-        _ => streamId == 0,
+        StreamMode.Raw => streamId is VideoStreamId.RawA or VideoStreamId.RawB,
+        _ => streamId == VideoStreamId.Mix,
     };
 
     /// <summary>
