@@ -394,8 +394,8 @@ public sealed partial class MainWindow : Window
 
   private void PeersList_ItemClick(object sender, ItemClickEventArgs e)
   {
-    if (e.ClickedItem is DiscoveredSender sender2)
-      _viewModel.ConnectToSenderCommand.Execute(sender2);
+    if (e.ClickedItem is DiscoveredSender discoveredSender)
+      _viewModel.ConnectToSenderCommand.Execute(discoveredSender);
   }
 
   private void RetryButton_Click(object sender, RoutedEventArgs e)
