@@ -716,10 +716,9 @@ public partial class App : Application
                 {
                     // デコードスレッドがまだ使っているかもしれないため、破棄せず台帳へ
                     Log.Video.Error($"decoder_orphaned stream={p.StreamId} reason=worker_stuck action=gpu_device_lost");
-                    var decoderRef = decoder;
                     // It is disposed later by ReclaimOrphanedDecodersLocked, after the worker task
                     // completes.
-                    lock (_pipelineLock) RememberOrphanedDecoderLocked(decoderRef, worker?.WorkerTask);
+                    lock (_pipelineLock) RememberOrphanedDecoderLocked(decoder, worker?.WorkerTask);
                 }
                 p.FrameHandler = null;
             }
@@ -1134,7 +1133,7 @@ public partial class App : Application
         bool peerEphemeral = AppConfig.Network.PeerIdIsEphemeral;
         Log.Network.Notice($"config_snapshot snapshot_rev={rev} auto_discover={autoDiscover} "
             + $"manual_ip_set={!string.IsNullOrWhiteSpace(manualIp)} manual_port={settings?.ManualPort ?? 0} "
-            + $"gpu_index={settings?.GpuIndex ?? 0} pv={3} "
+            + $"gpu_index={settings?.GpuIndex ?? 0} pv={AppConfig.Versioning.ProtocolVersion} "
             + $"features={string.Join(",", AppConfig.Versioning.SupportedFeatures)} "
             + $"app_version={Log.Sanitize(AppConfig.Versioning.AppVersion, 160)} "
             + $"peer={peer} peer_ephemeral={peerEphemeral} "
@@ -2574,7 +2573,7 @@ public partial class App : Application
                     _mainWindow?.ViewModel.ClearVersionWarning();
                     break;
                 case VersionCompatibility.Mismatch:
-                    _mainWindow?.ViewModel.SetVersionMismatch(3, info.ProtocolVersion, AppConfig.Versioning.AppVersion, info.AppVersion);
+                    _mainWindow?.ViewModel.SetVersionMismatch(AppConfig.Versioning.ProtocolVersion, info.ProtocolVersion, AppConfig.Versioning.AppVersion, info.AppVersion);
                     if (_versionMismatchNotifiedEpoch != epoch)
                     {
                         ShowVersionMismatchDialog(epoch, info);
@@ -2645,7 +2644,7 @@ public partial class App : Application
                     return;
                 }
 
-                int localProtocol = 3;
+                int localProtocol = AppConfig.Versioning.ProtocolVersion;
                 string localVersion = AppConfig.Versioning.AppVersion;
                 string peerVersion = string.IsNullOrEmpty(info.AppVersion) ? "不明" : info.AppVersion;
                 bool localIsOutdated = info.ProtocolVersion is int peerProtocol && localProtocol < peerProtocol;

@@ -89,9 +89,7 @@ public sealed partial class PreviewPanel : UserControl, IPreviewSurface, IDispos
     {
         get
         {
-            long deviceGeneration;
-            int hr;
-            return TryGetGpuDeviceLost(out deviceGeneration, out hr);
+            return TryGetGpuDeviceLost(out _, out _);
         }
     }
 
@@ -421,7 +419,7 @@ public sealed partial class PreviewPanel : UserControl, IPreviewSurface, IDispos
         }
 
         // Only DXGI_ERROR_DEVICE_REMOVED / DXGI_ERROR_DEVICE_RESET latch a device loss.
-        if (hr != unchecked((int)0x887a0005) && hr != unchecked((int)0x887a0007))
+        if (hr != D3D11DeviceManager.DxgiErrorDeviceRemoved && hr != D3D11DeviceManager.DxgiErrorDeviceReset)
             return;
 
         // Monotonic max: losses landing on distinct generations each fire once.
@@ -502,9 +500,9 @@ public sealed partial class PreviewPanel : UserControl, IPreviewSurface, IDispos
         // later frames. The finally in the callback clears it.
         _swFrameInFlight = true;
         ulong epoch = frame.Epoch;
-        DispatcherQueue.TryEnqueue(OnSwSoftware);
+        DispatcherQueue.TryEnqueue(ShowSoftwareFrameOnUi);
 
-        async void OnSwSoftware()
+        async void ShowSoftwareFrameOnUi()
         {
             try
             {

@@ -141,7 +141,7 @@ public sealed partial class SettingsDialog : ContentDialog
         // A cleared NumberBox reports NaN, which saves 20 GB; otherwise the value is rounded, e.g.
         // 7.5 becomes 8, then clamped.
         _viewModel.RelayCacheLimitGB = double.IsNaN(RelayCacheLimitBox.Value) ?
-            20 :
+            AppConfig.Relay.CacheDefaultLimitGB :
             RelayCacheSettings.ClampGB((int)Math.Round(RelayCacheLimitBox.Value));
         if (oldRelayCacheEnabled != _viewModel.RelayCacheEnabled)
             Log.App.Notice($"config_change key=relayCacheEnabled from={oldRelayCacheEnabled.ToString().ToLowerInvariant()} to={_viewModel.RelayCacheEnabled.ToString().ToLowerInvariant()}");
@@ -386,7 +386,7 @@ public sealed partial class SettingsDialog : ContentDialog
             var path = destination.Path;
             // The export runs off the UI thread; the path is copied first so the lambda does not
             // touch the WinRT file object.
-            var result = await Task.Run(() => LogExporter.Export(path, 3, "recent3"));
+            var result = await Task.Run(() => LogExporter.Export(path, AppConfig.Logging.ExportRecentLaunches, "recent3"));
             // KB uses integer division, e.g. 1500 bytes shows as 1 KB.
             ShowExportStatus($"書き出しました（{result.EntryCount} 行 / {result.ByteCount / 1024} KB）");
         }
