@@ -6,7 +6,7 @@ using StreamMixDisplay.Network;
 namespace StreamMixDisplay.Network;
 
 /// <summary>
-/// Pure helpers for IPv6 link-local scope resolution (spec-1 §4): sender→display control
+/// Pure helpers for IPv6 link-local scope resolution: sender→display control
 /// sockets and the mDNS discovery socket must send to a *scoped* address; scope is
 /// re-derived per NIC on every connect, never cached across them.
 /// </summary>
@@ -83,8 +83,8 @@ public static class LinkLocalScope
                .FirstOrDefault();
 
     /// <summary>
-    /// True when the two host strings denote the same host for the sender self-loop guard
-    /// (sender.md §4.4): equal as text OR as IPv6 bytes with a matching scope id, where a
+    /// True when the two host strings denote the same host for the sender self-loop guard:
+    /// equal as text OR as IPv6 bytes with a matching scope id, where a
     /// bare (unscoped) address equals its scoped twin. Never DNS-resolves.
     /// </summary>
     public static bool SameHost(string? a, string? b)

@@ -1,11 +1,11 @@
 namespace StreamMixDisplay.Network;
 
 /// <summary>
-/// One addressed ack (protocol.md 2.3): settles a specific pending playback command
+/// One addressed ack: settles a specific pending playback command
 /// for the same target and final URL.
 /// </summary>
 /// <param name="Reason">
-/// Sanitized public token (directives.md 5.8) when Failed; <c>null</c> for Ready/Replaced.
+/// Sanitized public token when Failed; <c>null</c> for Ready/Replaced.
 /// Never a raw media message.
 /// </param>
 internal sealed record LoadVideoAck(string Target, string Url, LoadVideoAckStatus Status, string? Reason)
@@ -17,7 +17,7 @@ internal sealed record LoadVideoAck(string Target, string Url, LoadVideoAckStatu
     private static readonly string[] KnownReasons =
         { "invalid_url", "load_failed", "playback_failed" };
 
-    /// <summary>Map failure cause → public token (dispatch.md 5 ack table); unknown → <c>other</c>.</summary>
+    /// <summary>Map failure cause → public token; unknown → <c>other</c>.</summary>
     public static string PublicReason(string? raw) =>
         raw is null ? "-" : Array.IndexOf(KnownReasons, raw) >= 0 ? raw : "other";
 

@@ -394,7 +394,7 @@ internal sealed partial class LocalVideoHttpServer : IDisposable
         }
     }
 
-    // DOMAIN_MODEL §21.5 랜 수신 보안 연결 동시성 초과.
+    // 랜 수신 보안 연결 동시성 초과.
     // 한도를 넘으면 그 연결만 곧바로 정리하고 서버는 계속 수신한다.
     private const int MaxConcurrentConnections = 32;
 
@@ -445,7 +445,7 @@ internal sealed partial class LocalVideoHttpServer : IDisposable
         }
     }
 
-    // DOMAIN_MODEL §21.5 요청 수신 준비 상한 + 유휴 타임아웃.
+    // 요청 수신 준비 상한 + 유휴 타임아웃.
     // 비신뢰 경계 입력 자원 소진을 막기 위해 요청 헤더 64KB, 수신 10초·송신 15초 유휴 시간을 강제한다.
     private const int MaxRequestHeaderBytes = 64 * 1024;
 
@@ -502,7 +502,7 @@ internal sealed partial class LocalVideoHttpServer : IDisposable
             path = path[..queryStart];
         }
 
-        // 런처 API(DOMAIN_MODEL §21.4) — 검색·재생 URL 해석·BPM 조회.
+        // 런처 API — 검색·재생 URL 해석·BPM 조회.
         // 조회는 GET만 받는다: HEAD는 응답 본문을 버려도 조회가 이미 돌아 비용이 든다.
         if (path is "search" or "resolve" or "bpm")
         {
@@ -557,7 +557,7 @@ internal sealed partial class LocalVideoHttpServer : IDisposable
         await ServeFileAsync(stream, filePath, path, method, rangeHeader, verify, stopToken).ConfigureAwait(false);
     }
 
-    // DOMAIN_MODEL §21.4 런처 API — 검색·재생 URL 해석·BPM 조회.
+    // 런처 API — 검색·재생 URL 해석·BPM 조회.
     private async Task ServeApiAsync(
         NetworkStream stream,
         string route,
@@ -1059,7 +1059,7 @@ internal sealed partial class LocalVideoHttpServer : IDisposable
             }
         }
 
-        // 스트리밍 계약 종결 — `using`이 전송 성공 완료·중단·예외 모든 경로에서 한 번만 닫는다(사용 완료 후 무효화·정리, SRS §5.5).
+        // 스트리밍 계약 종결 — `using`이 전송 성공 완료·중단·예외 모든 경로에서 한 번만 닫는다(사용 완료 후 무효화·정리).
         using (file)
         {
             // Both ends are inclusive. For example, start 100 and end 199 send 100 bytes.
@@ -1331,7 +1331,7 @@ internal sealed partial class LocalVideoHttpServer : IDisposable
 
     private static void LogRequestAbort(string reason, string? token, long sent, Exception? error)
     {
-        // 클라이언트가 연결을 중간에 끊으면 이 경로를 탄다(DOMAIN_MODEL §25.7).
+        // 클라이언트가 연결을 중간에 끊으면 이 경로를 탄다.
         // 정상 흐름이므로 건수만 묶어서 센다.
         LogThrottle.Gate("http_request_abort", every: 20);
     }
