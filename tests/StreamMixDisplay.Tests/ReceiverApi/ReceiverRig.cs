@@ -59,7 +59,10 @@ internal sealed class ReceiverRig : IAsyncDisposable
         return path;
     }
 
-    /// <summary>Connects to the test iPad, acks as <paramref name="peerId"/>, and waits until the broadcaster can send.</summary>
+    /// <summary>
+    /// Connects to the test iPad, acks as <paramref name="peerId"/>, and waits until the broadcaster can send
+    /// and its announce loop has created the server and with it the session tokens.
+    /// </summary>
     public async Task ConnectAsync(string peerId = "peer-1")
     {
         Udp.BeginAttempt("127.0.0.1", Ipad.Port, AttemptOrigin.User);
@@ -70,7 +73,7 @@ internal sealed class ReceiverRig : IAsyncDisposable
             ["peerID"] = peerId, ["sessionID"] = "session-" + peerId, ["linkID"] = (string?)request["linkID"],
             ["protocolVersion"] = 3, ["features"] = Features,
         });
-        await Until(() => Broadcaster.Availability == SenderAvailability.Available && Udp.AckedEpoch is not null);
+        await Until(() => Broadcaster.Availability == SenderAvailability.Available && Udp.AckedEpoch is not null && Tokens is not null);
         _ = KeepAliveAsync();
     }
 
